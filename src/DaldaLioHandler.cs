@@ -19,6 +19,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Mail;
+using Event = Google.Apis.Calendar.v3.Data.Event;
+using Label = Google.Apis.Gmail.v1.Data.Label;
+using User = Google.Apis.Admin.Directory.directory_v1.Data.User;
 
 namespace DaldaLio
 {

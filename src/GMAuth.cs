@@ -106,6 +106,40 @@ namespace DaldaLio
         }
 
         /// <summary>
+        /// Base of the OAuth endpoints from DALDALIO_OAUTH_URL; null when unset, which keeps
+        /// Google's own endpoints.
+        /// </summary>
+        static string OAuthBaseUrl()
+        {
+            string baseUrl = Environment.GetEnvironmentVariable("DALDALIO_OAUTH_URL");
+            return String.IsNullOrEmpty(baseUrl) ? null : baseUrl;
+        }
+
+        /// <summary>
+        /// Every flow built here takes its token and revoke endpoints from DALDALIO_OAUTH_URL,
+        /// so refresh and revoke reach the same server as the sign-in.
+        /// </summary>
+        static GoogleAuthorizationCodeFlow.Initializer FlowInitializer(ClientSecrets secrets)
+        {
+            GoogleAuthorizationCodeFlow.Initializer initializer = OAuthBaseUrl() != null
+                ? new EndpointsInitializer(OAuthBaseUrl())
+                : new GoogleAuthorizationCodeFlow.Initializer();
+            initializer.ClientSecrets = secrets;
+            return initializer;
+        }
+
+        /// <summary>
+        /// The token and revoke URLs of an initializer can be set only through this constructor.
+        /// </summary>
+        class EndpointsInitializer : GoogleAuthorizationCodeFlow.Initializer
+        {
+            public EndpointsInitializer(string baseUrl)
+                : base(GoogleAuthConsts.OidcAuthorizationUrl, baseUrl + "token", baseUrl + "revoke")
+            {
+            }
+        }
+
+        /// <summary>
         /// Joins the scopes with single spaces, as the consent URL's scope parameter expects. For
         /// example, {"a","b"} gives "a b", and an empty array gives "".
         /// </summary>
@@ -224,7 +258,7 @@ namespace DaldaLio
         bool ExchangeCodeForAccessToken(ref string tokenResponse, string authCode, string clientId, string clientSecret)
         {
             bool success = true;
-            string endpointDomainURL = @"https://oauth2.googleapis.com/token";
+            string endpointDomainURL = OAuthBaseUrl() != null ? OAuthBaseUrl() + "token" : @"https://oauth2.googleapis.com/token";
             string redirectURIOnly = @"https://www.vendor.example/authorize/gmanipulator";
 
             string POST_DATA = "client_id={0}";
@@ -380,12 +414,11 @@ namespace DaldaLio
                     return false;
                 }
 
-                GoogleAuthorizationCodeFlow.Initializer initializer = new GoogleAuthorizationCodeFlow.Initializer();
-                initializer.ClientSecrets = new ClientSecrets
+                GoogleAuthorizationCodeFlow.Initializer initializer = FlowInitializer(new ClientSecrets
                 {
                     ClientId = ClientID,
                     ClientSecret = ClientSecret
-                };
+                });
 
                 GoogleAuthorizationCodeFlow flow = new GoogleAuthorizationCodeFlow(initializer);
                 String tokenAccessScope = scopes;
@@ -468,7 +501,7 @@ namespace DaldaLio
                                 // this thread. The outer block waits in the loop below before it
                                 // disposes the stream.
                                 cred = GoogleWebAuthorizationBroker.AuthorizeAsync(
-                                            GoogleClientSecrets.Load(stream).Secrets,
+                                            FlowInitializer(GoogleClientSecrets.Load(stream).Secrets),
                                             Scopes,
                                             "user",
                                             cts2.Token,
@@ -530,7 +563,7 @@ namespace DaldaLio
             string CredPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             // Points at the token file inside the quickstart.json folder. It is the same file that
             // Authenticate and LoadSession write.
-            CredPath = System.IO.Path.Combine(CredPath + @"\PCINC\GMANIPULATOR\DaldaLio\.credentials\quickstart.json", "Google.Apis.Auth.OAuth2.Responses.TokenResponse-user");
+            CredPath = System.IO.Path.Combine(System.IO.Path.Combine(CredPath + @"\PCINC\GMANIPULATOR\DaldaLio\.credentials", "quickstart.json"), "Google.Apis.Auth.OAuth2.Responses.TokenResponse-user");
 
             // Returns the marker string "!!ERROR!!" rather than throwing, so callers have to
             // compare against it.
@@ -637,7 +670,7 @@ namespace DaldaLio
                 // credential from it, and the browser opens only if that token cannot be used.
                 // There is no timeout here, because the call uses CancellationToken.None.
                 credential = GoogleWebAuthorizationBroker.AuthorizeAsync(
-                    GoogleClientSecrets.Load(stream).Secrets,
+                    FlowInitializer(GoogleClientSecrets.Load(stream).Secrets),
                     Scopes,
                     "user",
                     CancellationToken.None,

@@ -6,6 +6,13 @@ namespace DaldaLio
     /// </summary>
     class GMError
     {
+        public const int GF_Error_14Bad_Index = -14;
+        public const int GF_Error_15Missing_Param = -15;
+        public const int GF_Error_30Invalid_Field_Name = -30;
+        public const int GF_Error_154Undefined_Field = -154;
+        public const int GF_Error_400Misc = -400;
+        public const int GF_Error_3001Invalid_Rec_Num = -3001;
+
         private string errorString;
         private int 	errorCode;
         private string errorExtString;
@@ -58,5 +65,42 @@ namespace DaldaLio
             errorExtString = error.ExtendedError;
         }
         #endregion
+    }
+
+    /// <summary>
+    /// Error codes of the Calendar and Drive handlers.
+    /// </summary>
+    enum GMConstants
+    {
+        gmGenericError = -400,
+        gmNotImplemented = -16006,
+        gmFunctionNotSupported = -16012,
+        gmInvalidFieldName = -16013,
+        gmInvalidFieldValue = -16014,
+        gmInvalidPropertyName = -16015,
+        gmNotFound = -16016,
+        gmReadOnlyField = -16017,
+        gmSaveFailed = -16018
+    }
+
+    /// <summary>
+    /// Error codes of the Tasks handler.
+    /// </summary>
+    enum GMErrCodes
+    {
+        ERR_GOOGLE_API = -16019,
+        ERR_INVALID_METH_PARAM = -16020,
+        ERR_TASK_FIELD_READONLY = -16017
+    }
+
+    /// <summary>
+    /// Error codes of the Contacts handler.
+    /// </summary>
+    static class PCGMErrorCode
+    {
+        public const int ERR_INFOLDERNOTFOUND = -16016;
+        public const int ERR_INVALIDDATANAME = -16013;
+        public const int ERR_READONLYDATA = -16017;
+        public const int ERR_UNKNOWNERROR = -400;
     }
 }
