@@ -2380,6 +2380,8 @@ namespace DaldaLio
                     if (checkType)
                     {
                         retVal = mailHandler.DeleteRecord(recordId, permanent);
+                        if (!retVal)
+                            lastError.SetError(mailHandler.lastError);
                     }
                 }
 
@@ -2390,6 +2392,8 @@ namespace DaldaLio
                     if (checkType)
                     {
                         retVal = calHandler.DeleteRecord(recordId, permanent);
+                        if (!retVal)
+                            lastError.SetError(calHandler.lastError);
                     }
                 }
 
@@ -2400,6 +2404,8 @@ namespace DaldaLio
                     if (checkType)
                     {
                         retVal = cntctHandler.DeleteRecord(recordId, permanent);
+                        if (!retVal)
+                            lastError.SetError(cntctHandler.lastError);
                     }
                 }
 
@@ -2410,6 +2416,8 @@ namespace DaldaLio
                     if (checkType)
                     {
                         retVal = taskHandler.DeleteRecord(recordId, permanent);
+                        if (!retVal)
+                            lastError.SetError(taskHandler.lastError);
                     }
                 }
 
@@ -2420,18 +2428,15 @@ namespace DaldaLio
                     if (checkType)
                     {
                         retVal = driveHandler.DeleteRecord(recordId, permanent);
+                        if (!retVal)
+                            lastError.SetError(driveHandler.lastError);
                     }
                 }
 
-                // Once any service recognises the ID, true is returned even if that service's
-                // delete returned false.
+                // The service that recognises the ID answers for the delete, its error included.
                 if (!checkType)
                     {
                     lastError.SetError("Invalid record ID specified.", -16003, "DeleteRecord");
-                }
-                else
-                {
-                    retVal = true;
                 }
             }
             catch (Exception ex)
@@ -2553,6 +2558,10 @@ namespace DaldaLio
                         lastError.SetError("Invalid record type specified.", -16011, m_strRecordType);
                         break;
                 }
+
+                // Once a save succeeds, the record is stored and no longer new.
+                if (retVal != "!!ERROR!!")
+                    m_bNewRecord = false;
             }
             catch (Exception e)
             {
