@@ -12,7 +12,8 @@ namespace DaldaLio.Tests
 {
     /// <summary>
     /// Starts stubs/GoogleServer on a free loopback port once for all tests, points the settings
-    /// at it and puts stubs/browser first on PATH.
+    /// at it and puts stubs/browser first on PATH. The stand-ins' stores live as long as the
+    /// process, so each test makes and finds its own records.
     /// </summary>
     public sealed class StandIns : IDisposable
     {
@@ -33,6 +34,8 @@ namespace DaldaLio.Tests
             server = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" " + BaseUrl) { RedirectStandardOutput = true });
             server.StandardOutput.ReadLine();
 
+            // Saved tokens go under a folder of this run's own.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("daldalio-").FullName);
             Environment.SetEnvironmentVariable("DALDALIO_OAUTH_URL", BaseUrl);
             Environment.SetEnvironmentVariable("DALDALIO_DRIVE_URL", BaseUrl + "drive/v3/");
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "browser") + ":" + Environment.GetEnvironmentVariable("PATH"));
