@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Text;
 using DaldaLio;
 using Xunit;
 
@@ -21,6 +23,80 @@ namespace DaldaLio.Tests
 
             Assert.Equal("!!ERROR!!", handler.GetFirstFolder("mail"));
             Assert.Contains("Code: -16001", handler.GetLastError());
+        }
+
+        [Fact]
+        public void BrowserSignInAsksOnceAndStoresTheToken()
+        {
+            // No stored token: the broker opens the consent page through stubs/browser/xdg-open.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("daldalio-").FullName);
+            DaldaLioHandler handler = new DaldaLioHandler();
+
+            Assert.True(handler.Authorize(), handler.GetLastError());
+            Assert.NotEqual("!!ERROR!!", handler.GetFirstFolder("mail"));
+
+            // A second handler finds the stored token and signs in with no browser at hand.
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", path.Substring(path.IndexOf(':') + 1));
+            DaldaLioHandler second = new DaldaLioHandler();
+            bool signedIn = second.Authorize();
+            Environment.SetEnvironmentVariable("PATH", path);
+            Assert.True(signedIn, second.GetLastError());
+            Assert.NotEqual("!!ERROR!!", second.GetFirstFolder("mail"));
+        }
+
+        [Fact]
+        public void ClientlessSignInExchangesTheCode()
+        {
+            DaldaLioHandler handler = new DaldaLioHandler();
+            Assert.Contains("client_id=PLACEHOLDER-CLIENT-ID", handler.BeginSession());
+
+            string response = Convert.ToBase64String(Encoding.UTF8.GetBytes("iss=https://accounts.google.com&code=4/consent-code&scope=https://mail.google.com/"));
+            Assert.True(handler.Authorize(true, response), handler.GetLastError());
+            Assert.NotEqual("!!ERROR!!", handler.GetFirstFolder("task"));
+
+            Assert.False(handler.Authorize(true, ""));
+            Assert.Contains("Code: -16009", handler.GetLastError());
+        }
+
+        [Fact]
+        public void SavedSessionLoadsInAFreshProcess()
+        {
+            DaldaLioHandler handler = new DaldaLioHandler();
+            Assert.True(handler.LoadSession(standIns.MacSession()), handler.GetLastError());
+            string session = handler.SaveSession();
+            Assert.NotEqual("!!ERROR!!", session);
+
+            Assert.False(handler.LoadSession(""));
+            Assert.Contains("Code: -16008", handler.GetLastError());
+
+            string host = Path.Combine(StandIns.Root, "examples", "DaldaLioHost", "bin", "Debug", "net10.0", "DaldaLioHost.dll");
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", "\"" + host + "\"") { RedirectStandardInput = true, RedirectStandardOutput = true };
+            start.Environment["XDG_DATA_HOME"] = Directory.CreateTempSubdirectory("daldalio-").FullName;
+            using Process process = Process.Start(start);
+            process.StandardInput.WriteLine("LoadSession|" + session);
+            process.StandardInput.WriteLine("GetFirstFolder|mail");
+            process.StandardInput.Close();
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+
+            Assert.Contains("LoadSession => True", output);
+            Assert.Contains("GetFirstFolder => INBOX", output);
+        }
+
+        [Fact]
+        public void DisconnectRevokesTheTokenAndEndsTheSession()
+        {
+            DaldaLioHandler handler = standIns.SignedIn();
+
+            Assert.True(handler.Disconnect(), handler.GetLastError());
+            Assert.Equal("!!ERROR!!", handler.GetFirstFolder("mail"));
+            Assert.Contains("Code: -16001", handler.GetLastError());
+
+            // A token that the sign-in service never issued can't be revoked.
+            string unknown = Convert.ToBase64String(Encoding.UTF8.GetBytes("session_source=MAC&access_token=unknown&refresh_token=unknown&scope=x"));
+            Assert.True(handler.LoadSession(unknown), handler.GetLastError());
+            Assert.False(handler.Disconnect());
         }
     }
 }

@@ -31,8 +31,9 @@ namespace DaldaLio.Tests
             BaseUrl = "http://127.0.0.1:" + port + "/";
 
             string dll = Path.Combine(Root, "stubs", "GoogleServer", "bin", "Debug", "net10.0", "GoogleServer.dll");
-            server = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" " + BaseUrl) { RedirectStandardOutput = true });
+            server = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" " + BaseUrl) { RedirectStandardOutput = true, RedirectStandardError = true });
             server.StandardOutput.ReadLine();
+            server.BeginErrorReadLine();
 
             // Saved tokens go under a folder of this run's own.
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("daldalio-").FullName);
