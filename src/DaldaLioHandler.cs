@@ -560,6 +560,7 @@ namespace DaldaLio
                         retVal = m_foldersTask[0].Id;
 
                         m_objCurrentFolder = m_foldersTask[m_intFolderIdx];
+                        taskHandler.OpenFolder(retVal);
 
                         m_strFolderType = folderType;
 
@@ -684,6 +685,7 @@ namespace DaldaLio
                                 m_intFolderIdx++;
                                 m_objCurrentFolder = m_foldersTask[m_intFolderIdx];
                                 retVal = ((TaskList)m_objCurrentFolder).Id;
+                                taskHandler.OpenFolder(retVal);
                             }
                         }
                         break;
@@ -1349,6 +1351,7 @@ namespace DaldaLio
                         break;
 
                     case "task":
+                        taskHandler.OpenFolder("@default");
                         m_recordsTask = taskHandler.GetRecordList(null, filter);
 
                         if ((m_recordsTask == null) || (m_recordsTask.Count == 0))

@@ -14,9 +14,9 @@ namespace DaldaLio
 {
     /// <summary>
     /// Wraps one TasksService and remembers the current task list and task between calls. Record
-    /// calls act on the list last set by OpenFolder or NewFolder. A 404 from the API mostly maps to
-    /// a null, -1 or "" result. Other API errors are rethrown by the read methods and recorded in
-    /// lastError by the write methods.
+    /// calls act on the list last set by OpenFolder or NewFolder (DeleteRecord on the list that
+    /// RecordExists found). A 404 from the API mostly maps to a null, -1 or "" result. Other API
+    /// errors are rethrown by the read methods and recorded in lastError by the write methods.
     /// </summary>
     class GMTask
     {
@@ -27,6 +27,7 @@ namespace DaldaLio
         private TasksService    service = null;
         private TaskList        m_currentFolderParent = null;
         private TaskList        m_currentFolder = null;
+        private string          m_strFoundFolderId = null;
 
         public Google.Apis.Tasks.v1.Data.Task m_currentTask = null;
 
@@ -305,7 +306,7 @@ namespace DaldaLio
                 }
                 Tasks records = req.Execute();
 
-                cRecords = records.Items.Count();
+                cRecords = (records.Items != null) ? records.Items.Count() : 0;
 
                 while (records.NextPageToken != null)
                 {
@@ -564,7 +565,8 @@ namespace DaldaLio
 
         /// <summary>
         /// Searches every task list returned by one list call, one Get per list, and stops at the
-        /// first match. The field masks keep each response down to ids.
+        /// first match, whose list DeleteRecord then uses. The field masks keep each response down
+        /// to ids.
         /// </summary>
         public bool RecordExists(string recordID)
         {
@@ -590,6 +592,7 @@ namespace DaldaLio
                         if (task != null && (task.Id == recordID))
                         {
                             bFound = true;
+                            m_strFoundFolderId = aFolder.Id;
                             break;
                         }
                     }
@@ -609,9 +612,9 @@ namespace DaldaLio
         }
 
         /// <summary>
-        /// Deletes from the current folder only. A 404 counts as success, so deleting a task that
-        /// is already gone still returns true. Other API errors are rethrown. Anything else, such
-        /// as having no current folder, goes to lastError and returns false.
+        /// Deletes from the list in which RecordExists last found a task. A 404 counts as success,
+        /// so deleting a task that is already gone still returns true. Other API errors are
+        /// rethrown. Anything else goes to lastError and returns false.
         /// </summary>
         public bool DeleteRecord(string recordID, bool bPermanent)
         {
@@ -619,7 +622,7 @@ namespace DaldaLio
 
             try
             {
-                service.Tasks.Delete(m_currentFolder.Id, recordID).Execute();
+                service.Tasks.Delete(m_strFoundFolderId, recordID).Execute();
 
                 bRetVal = true;
             }
