@@ -462,8 +462,8 @@ namespace DaldaLio
             bool retVal = false;
             ClearError();
 
-            // Only the authentication check runs. The account ID is not used, and the method
-            // always returns false.
+            // Makes the account with this ID current, loading the account list as GetFirstAccount
+            // does when it is not loaded yet. An ID not in the list answers false with an error.
             try
             {
                 if (!IsAuthenticated())
@@ -472,6 +472,23 @@ namespace DaldaLio
 
                     return retVal;
                 }
+
+                if (m_listAccts == null && GetFirstAccount() == "!!ERROR!!")
+                {
+                    return retVal;
+                }
+
+                for (int i = 0; i < m_listAccts.Count; i++)
+                {
+                    if (m_listAccts[i].Id == acctId)
+                    {
+                        m_objCurrentAccount = m_listAccts[i];
+                        m_intAcctIdx = i;
+                        return true;
+                    }
+                }
+
+                lastError.SetError("Invalid account ID specified.", -16003, "OpenAccount");
             }
             catch (Exception e)
             {
