@@ -185,7 +185,7 @@ namespace DaldaLio
                 taskHandler.StopLog();
 
                 // Removes the trace listener by name when logging stops.
-                Trace.Listeners.Remove("PCGM Logger");
+                Trace.Listeners.Remove("BRAVAZA Logger");
             }
         }
 

@@ -64,7 +64,7 @@ namespace DaldaLio
                 bool found = false;
                 for (int iCount = 0; iCount < Trace.Listeners.Count; iCount++)
                 {
-                    if (Trace.Listeners[iCount].Name == "PCGM Logger")
+                    if (Trace.Listeners[iCount].Name == "BRAVAZA Logger")
                     {
                         found = true;
                         break;
@@ -72,7 +72,7 @@ namespace DaldaLio
                 }
                 if (!found)
                 {
-                    Trace.Listeners.Add(new TextWriterTraceListener(m_strLogFile, "PCGM Logger"));
+                    Trace.Listeners.Add(new TextWriterTraceListener(m_strLogFile, "BRAVAZA Logger"));
                     // AutoFlush makes every trace write reach the file at once, so the log stays
                     // complete if the process ends abruptly.
                     Trace.AutoFlush = true;

@@ -47,7 +47,7 @@ namespace DaldaLio
             lastError = new GMError();
         }
         /// <summary>
-        /// Turns logging on and attaches the file listener under the name "PCGM Logger". The name
+        /// Turns logging on and attaches the file listener under the name "BRAVAZA Logger". The name
         /// check keeps a second call from adding a duplicate listener that would write every line
         /// twice.
         /// </summary>
@@ -64,7 +64,7 @@ namespace DaldaLio
                 logFound = false;
                 for (int i = 0; i < Trace.Listeners.Count; i++)
                 {
-                    if (Trace.Listeners[i].Name == "PCGM Logger")
+                    if (Trace.Listeners[i].Name == "BRAVAZA Logger")
                     {
                         logFound = true;
                         break;
@@ -72,7 +72,7 @@ namespace DaldaLio
                 }
                 if (!logFound)
                 {
-                    Trace.Listeners.Add(new TextWriterTraceListener(m_strLogFile, "PCGM Logger"));
+                    Trace.Listeners.Add(new TextWriterTraceListener(m_strLogFile, "BRAVAZA Logger"));
                     // AutoFlush makes each line reach the file immediately, so the log is complete
                     // even if the process ends abruptly.
                     Trace.AutoFlush = true;
