@@ -203,9 +203,9 @@ namespace DaldaLio
 
             try
             {
-                // When the group carries no MemberCount, 50 is used as the count and as the
-                // MaxMembers limit.
-                var actualCount = group.MemberCount ?? 50;
+                // The count is read fresh from the server, because the group object passed in may
+                // be a cached copy from the folder list taken before members were added.
+                var actualCount = GetCount(group);
 
                 var getreq = service.ContactGroups.Get(group.ResourceName);
                 getreq.Fields = "";
@@ -218,6 +218,7 @@ namespace DaldaLio
                     return null;
                 records = new List<Person>();
                 IList<string> people = response.MemberResourceNames;
+                actualCount = people.Count;
                 List<string> batches = new List<string>(50);
                 int m = 0;
                 // Each pass takes the next 50 ids starting at offset m, then lowers the remaining
@@ -456,8 +457,8 @@ namespace DaldaLio
         }
 
         /// <summary>
-        /// Fetches a person with the full field mask into m_currentPerson. If the call throws, the
-        /// previous m_currentPerson is returned unchanged, so check lastError.
+        /// Fetches a person with the full field mask into m_currentPerson. If the call throws, null
+        /// is returned, m_currentPerson is left unchanged, and the reason is in lastError.
         /// </summary>
         public Person OpenRecord(string personID)
         {
@@ -472,6 +473,7 @@ namespace DaldaLio
             catch (Exception ex)
             {
                 lastError.SetError("Exception opening the record", PCGMErrorCode.ERR_UNKNOWNERROR, ex.Message);
+                return null;
             }
             return m_currentPerson;
         }
@@ -766,20 +768,24 @@ namespace DaldaLio
                     case "addresspobox":
                         addr.PoBox = value;
                         break;
+                    case "addressformatted":
+                    case "addressformattedvalue":
+                        break;
                     default:
                         lastError.SetError("Invalid field name specified", PCGMErrorCode.ERR_INVALIDDATANAME, field);
                         return false;
                 }
                 // Example: street "1 Main St", extended "", city "Springfield", region "IL" and
                 // zip "62701" give "1 Main St\nSpringfield, IL 62701". A non-empty extended line
-                // is placed on its own line after the street.
+                // is placed on its own line after the street. A formatted value that is set
+                // directly is kept as given.
                 string formattedValue = string.Format("{0}{1}\n{2}{3}{4}",
                                          addr.StreetAddress,
                                          ((addr.ExtendedAddress != "") ? "\n" + addr.ExtendedAddress : ""),
                                          addr.City,
                                          ", " + addr.Region,
                                          " " + addr.PostalCode);
-                addr.FormattedValue = formattedValue;
+                addr.FormattedValue = field.ToLower().StartsWith("addressformatted") ? value : formattedValue;
                 if (nIndex < 0)
                 {
                     addrs.Add(addr);
