@@ -895,7 +895,7 @@ namespace DaldaLio
                     case "contact":
                         var filtered = cntctHandler.GetRecordList((ContactGroup)m_objCurrentFolder);
 
-                        retVal = ApplyContactFilterCount(filtered);
+                        retVal = (filtered == null) ? 0 : ApplyContactFilterCount(filtered);
                         break;
 
                     case "task":
@@ -1322,6 +1322,10 @@ namespace DaldaLio
                     case "contact":
                         m_recordsContact = cntctHandler.GetAllRecords();
 
+                        if ((m_recordsContact != null) && (filter != ""))
+                        {
+                            m_recordsContact = ApplyContactFilter(m_recordsContact);
+                        }
                         if ((m_recordsContact == null) || (m_recordsContact.Count == 0))
                         {
                             m_objCurrentRecord = null;
@@ -1334,10 +1338,6 @@ namespace DaldaLio
                         }
                         else
                         {
-                            if (filter != "")
-                            {
-                                m_recordsContact = ApplyContactFilter(m_recordsContact);
-                            }
                             m_objCurrentRecord = m_recordsContact[0];
                             m_objCurrentFolder = null;
                             m_intRecordIdx = 0;
@@ -1493,6 +1493,10 @@ namespace DaldaLio
                     case "contact":
                         m_recordsContact = cntctHandler.GetRecordList((ContactGroup)m_objCurrentFolder);
 
+                        if ((m_recordsContact != null) && (strFilter != ""))
+                        {
+                            m_recordsContact = ApplyContactFilter(m_recordsContact);
+                        }
                         if ((m_recordsContact == null) || (m_recordsContact.Count == 0))
                         {
                             m_objCurrentRecord = null;
@@ -1501,10 +1505,6 @@ namespace DaldaLio
                         }
                         else
                         {
-                            if (strFilter != "")
-                            {
-                                m_recordsContact = ApplyContactFilter(m_recordsContact);
-                            }
                             m_objCurrentRecord = m_recordsContact[0];
                             m_intRecordIdx = 0;
                             m_strRecordType = m_strFolderType.ToLower();
