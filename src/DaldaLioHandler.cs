@@ -1609,14 +1609,14 @@ namespace DaldaLio
                                         {
                                             // The match is a case-insensitive substring test. For
                                             // example, "ann" matches the given name "Joanna".
-                                            include = (p.Names.FirstOrDefault(x => x.GivenName.ToLower().Contains(splitPair[1].ToLower())) != null);
+                                            include = (p.Names.FirstOrDefault(x => (x.GivenName ?? "").ToLower().Contains(splitPair[1].ToLower())) != null);
                                         }
                                         break;
 
                                     case "familyname":
                                         if (p.Names != null)
                                         {
-                                            include = (p.Names.FirstOrDefault(x => x.FamilyName.ToLower().Contains(splitPair[1].ToLower())) != null);
+                                            include = (p.Names.FirstOrDefault(x => (x.FamilyName ?? "").ToLower().Contains(splitPair[1].ToLower())) != null);
                                         }
                                         break;
 
@@ -1630,7 +1630,7 @@ namespace DaldaLio
                                     case "organizationname":
                                         if (p.Organizations != null)
                                         {
-                                            include = (p.Organizations.FirstOrDefault(x => x.Name.ToLower().Contains(splitPair[1].ToLower())) != null);
+                                            include = (p.Organizations.FirstOrDefault(x => (x.Name ?? "").ToLower().Contains(splitPair[1].ToLower())) != null);
                                         }
                                         break;
 
@@ -1701,14 +1701,14 @@ namespace DaldaLio
                                     case "givenname":
                                         if (p.Names != null)
                                         {
-                                            include = (p.Names.FirstOrDefault(x => x.GivenName.ToLower().Contains(splitPair[1].ToLower())) != null);
+                                            include = (p.Names.FirstOrDefault(x => (x.GivenName ?? "").ToLower().Contains(splitPair[1].ToLower())) != null);
                                         }
                                         break;
 
                                     case "familyname":
                                         if (p.Names != null)
                                         {
-                                            include = (p.Names.FirstOrDefault(x => x.FamilyName.ToLower().Contains(splitPair[1].ToLower())) != null);
+                                            include = (p.Names.FirstOrDefault(x => (x.FamilyName ?? "").ToLower().Contains(splitPair[1].ToLower())) != null);
                                         }
                                         break;
 
@@ -1722,7 +1722,7 @@ namespace DaldaLio
                                     case "organizationname":
                                         if (p.Organizations != null)
                                         {
-                                            include = (p.Organizations.FirstOrDefault(x => x.Name.ToLower().Contains(splitPair[1].ToLower())) != null);
+                                            include = (p.Organizations.FirstOrDefault(x => (x.Name ?? "").ToLower().Contains(splitPair[1].ToLower())) != null);
                                         }
                                         break;
                                         

@@ -137,7 +137,11 @@ namespace DaldaLio.Tests
             DaldaLioHandler h = standIns.SignedIn();
             string tag = Guid.NewGuid().ToString("N");
             string id = NewGroupWithContact(h, "Di" + tag, "Firm" + tag);
-            NewGroupWithContact(h, "Ed" + tag, "Other");
+            // A second match by given name whose organization has no name.
+            Assert.True(h.NewRecord("contact"));
+            Assert.True(h.SetFieldValue("givenname", "Ed" + tag, ""));
+            Assert.True(h.SetFieldValue("organizationtitle", "Chief", "work"));
+            Assert.StartsWith("people/", h.SaveRecord(""));
 
             Assert.True(h.OpenFolder(MyContacts, "contact"));
             Assert.True(h.FilterByField("givenname", "DI" + tag, false));
@@ -154,8 +158,9 @@ namespace DaldaLio.Tests
         public void FilterMatchingNothingGivesEnd()
         {
             DaldaLioHandler h = standIns.SignedIn();
+            // The group's contact, like others in myContacts, has no family name.
             NewGroupWithContact(h, "Fay", "Org");
-            Assert.True(h.FilterByField("givenname", Guid.NewGuid().ToString(), false));
+            Assert.True(h.FilterByField("familyname", Guid.NewGuid().ToString(), false));
             Assert.Equal(0, h.GetRecordCount());
             Assert.Equal("END", h.GetFirstRecord());
             Assert.Equal("END", h.GetAllRecords("contact"));
