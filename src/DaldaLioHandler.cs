@@ -914,7 +914,7 @@ namespace DaldaLio
                     case "contact":
                         var filtered = cntctHandler.GetRecordList((ContactGroup)m_objCurrentFolder);
 
-                        retVal = ApplyContactFilterCount(filtered);
+                        retVal = (filtered == null) ? 0 : ApplyContactFilterCount(filtered);
                         break;
 
                     case "task":
@@ -1341,6 +1341,10 @@ namespace DaldaLio
                     case "contact":
                         m_recordsContact = cntctHandler.GetAllRecords();
 
+                        if ((m_recordsContact != null) && (filter != ""))
+                        {
+                            m_recordsContact = ApplyContactFilter(m_recordsContact);
+                        }
                         if ((m_recordsContact == null) || (m_recordsContact.Count == 0))
                         {
                             m_objCurrentRecord = null;
@@ -1353,10 +1357,6 @@ namespace DaldaLio
                         }
                         else
                         {
-                            if (filter != "")
-                            {
-                                m_recordsContact = ApplyContactFilter(m_recordsContact);
-                            }
                             m_objCurrentRecord = m_recordsContact[0];
                             m_objCurrentFolder = null;
                             m_intRecordIdx = 0;
@@ -1513,6 +1513,10 @@ namespace DaldaLio
                     case "contact":
                         m_recordsContact = cntctHandler.GetRecordList((ContactGroup)m_objCurrentFolder);
 
+                        if ((m_recordsContact != null) && (strFilter != ""))
+                        {
+                            m_recordsContact = ApplyContactFilter(m_recordsContact);
+                        }
                         if ((m_recordsContact == null) || (m_recordsContact.Count == 0))
                         {
                             m_objCurrentRecord = null;
@@ -1521,10 +1525,6 @@ namespace DaldaLio
                         }
                         else
                         {
-                            if (strFilter != "")
-                            {
-                                m_recordsContact = ApplyContactFilter(m_recordsContact);
-                            }
                             m_objCurrentRecord = m_recordsContact[0];
                             m_intRecordIdx = 0;
                             m_strRecordType = m_strFolderType.ToLower();
@@ -1629,14 +1629,14 @@ namespace DaldaLio
                                         {
                                             // The match is a case-insensitive substring test. For
                                             // example, "ann" matches the given name "Joanna".
-                                            include = (p.Names.FirstOrDefault(x => x.GivenName.ToLower().Contains(splitPair[1].ToLower())) != null);
+                                            include = (p.Names.FirstOrDefault(x => (x.GivenName ?? "").ToLower().Contains(splitPair[1].ToLower())) != null);
                                         }
                                         break;
 
                                     case "familyname":
                                         if (p.Names != null)
                                         {
-                                            include = (p.Names.FirstOrDefault(x => x.FamilyName.ToLower().Contains(splitPair[1].ToLower())) != null);
+                                            include = (p.Names.FirstOrDefault(x => (x.FamilyName ?? "").ToLower().Contains(splitPair[1].ToLower())) != null);
                                         }
                                         break;
 
@@ -1650,7 +1650,7 @@ namespace DaldaLio
                                     case "organizationname":
                                         if (p.Organizations != null)
                                         {
-                                            include = (p.Organizations.FirstOrDefault(x => x.Name.ToLower().Contains(splitPair[1].ToLower())) != null);
+                                            include = (p.Organizations.FirstOrDefault(x => (x.Name ?? "").ToLower().Contains(splitPair[1].ToLower())) != null);
                                         }
                                         break;
 
@@ -1721,14 +1721,14 @@ namespace DaldaLio
                                     case "givenname":
                                         if (p.Names != null)
                                         {
-                                            include = (p.Names.FirstOrDefault(x => x.GivenName.ToLower().Contains(splitPair[1].ToLower())) != null);
+                                            include = (p.Names.FirstOrDefault(x => (x.GivenName ?? "").ToLower().Contains(splitPair[1].ToLower())) != null);
                                         }
                                         break;
 
                                     case "familyname":
                                         if (p.Names != null)
                                         {
-                                            include = (p.Names.FirstOrDefault(x => x.FamilyName.ToLower().Contains(splitPair[1].ToLower())) != null);
+                                            include = (p.Names.FirstOrDefault(x => (x.FamilyName ?? "").ToLower().Contains(splitPair[1].ToLower())) != null);
                                         }
                                         break;
 
@@ -1742,7 +1742,7 @@ namespace DaldaLio
                                     case "organizationname":
                                         if (p.Organizations != null)
                                         {
-                                            include = (p.Organizations.FirstOrDefault(x => x.Name.ToLower().Contains(splitPair[1].ToLower())) != null);
+                                            include = (p.Organizations.FirstOrDefault(x => (x.Name ?? "").ToLower().Contains(splitPair[1].ToLower())) != null);
                                         }
                                         break;
                                         
