@@ -647,14 +647,6 @@ namespace DaldaLio
 
             try
             {
-                // A folder must have been opened or created first, even though the message is
-                // fetched by ID alone and the folder is not used in the lookup.
-                if (this.m_currentFolder == null)
-                {
-                    this.lastError.SetError("No current folder opened", GMError.GF_Error_14Bad_Index, "");
-                    return null;
-                }
-
                 // A message that does not exist raises a NotFound response, and null is returned
                 // below.
                 Google.Apis.Gmail.v1.Data.Message workMsg = this.service.Users.Messages.Get(this.UserID, messageId).Execute();
