@@ -2685,14 +2685,14 @@ namespace DaldaLio
 
 
                     case "cc":
-                        if (header.Name == "CC")
+                        if (header.Name == "Cc")
                         {
                             retVal = header.Value;
                         }
                         break;
 
                     case "bcc":
-                        if (header.Name == "BCC")
+                        if (header.Name == "Bcc")
                         {
                             retVal = header.Value;
                         }
