@@ -324,8 +324,9 @@ namespace DaldaLio
                     // per page.
                     ListMessagesResponse listResult = request.Execute();
                     
-                    // When the first page has no messages, -1 is returned, the same value as the
-                    // missing-user-ID error. A NotFound response returns 0 instead.
+                    // When the first page has no messages, the count is 0, as for a NotFound
+                    // response.
+                    retVal = 0;
                     if (listResult.Messages != null) {
                         retVal = listResult.Messages.Count;
 
