@@ -110,7 +110,8 @@ namespace DaldaLio
 
         public string Encode(string text)
         {
-            var plainTextBytes = System.Text.Encoding.UTF8.GetBytes(text);
+            // MIME text from MimeMessage.ToString() holds one byte per character (Latin-1).
+            var plainTextBytes = System.Text.Encoding.Latin1.GetBytes(text);
             // This converts standard Base64 to the URL-safe form that Gmail expects in
             // Message.Raw: '+' becomes '-', '/' becomes '_', and the '=' padding is dropped. For
             // example, "hi?" has the bytes 68 69 3F, which encode as "aGk/" and are sent as
@@ -963,9 +964,9 @@ namespace DaldaLio
 
             try
             {
-                // The body encoding is forced to UTF-16 before conversion, which overrides any
-                // "bodyencoding" value set earlier through SetFieldData.
-                msg.BodyEncoding = Encoding.Unicode;
+                // The body encoding is forced to UTF-8, the encoding the body is read back with,
+                // which overrides any "bodyencoding" value set earlier through SetFieldData.
+                msg.BodyEncoding = Encoding.UTF8;
                 // MimeKit builds its own message from the System.Net.Mail one. Changes made to msg
                 // after this point are not reflected in what is sent.
                 MimeKit.MimeMessage mimeMsg = MimeKit.MimeMessage.CreateFromMailMessage(msg);
@@ -1031,6 +1032,9 @@ namespace DaldaLio
 
                 if (retMsg != null)
                 {
+                    // Send and Insert answer with ids and labels only, so the stored message is
+                    // fetched to make its fields readable.
+                    retMsg = this.service.Users.Messages.Get(this.UserID, retMsg.Id).Execute();
                     recordID = retMsg.Id;
                     this.m_currentMessage = retMsg;
                 }
