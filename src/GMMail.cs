@@ -110,7 +110,8 @@ namespace DaldaLio
 
         public string Encode(string text)
         {
-            var plainTextBytes = System.Text.Encoding.UTF8.GetBytes(text);
+            // MIME text from MimeMessage.ToString() holds one byte per character (Latin-1).
+            var plainTextBytes = System.Text.Encoding.Latin1.GetBytes(text);
             // This converts standard Base64 to the URL-safe form that Gmail expects in
             // Message.Raw: '+' becomes '-', '/' becomes '_', and the '=' padding is dropped. For
             // example, "hi?" has the bytes 68 69 3F, which encode as "aGk/" and are sent as
@@ -324,8 +325,9 @@ namespace DaldaLio
                     // per page.
                     ListMessagesResponse listResult = request.Execute();
                     
-                    // When the first page has no messages, -1 is returned, the same value as the
-                    // missing-user-ID error. A NotFound response returns 0 instead.
+                    // When the first page has no messages, the count is 0, as for a NotFound
+                    // response.
+                    retVal = 0;
                     if (listResult.Messages != null) {
                         retVal = listResult.Messages.Count;
 
@@ -647,14 +649,6 @@ namespace DaldaLio
 
             try
             {
-                // A folder must have been opened or created first, even though the message is
-                // fetched by ID alone and the folder is not used in the lookup.
-                if (this.m_currentFolder == null)
-                {
-                    this.lastError.SetError("No current folder opened", GMError.GF_Error_14Bad_Index, "");
-                    return null;
-                }
-
                 // A message that does not exist raises a NotFound response, and null is returned
                 // below.
                 Google.Apis.Gmail.v1.Data.Message workMsg = this.service.Users.Messages.Get(this.UserID, messageId).Execute();
@@ -970,9 +964,9 @@ namespace DaldaLio
 
             try
             {
-                // The body encoding is forced to UTF-16 before conversion, which overrides any
-                // "bodyencoding" value set earlier through SetFieldData.
-                msg.BodyEncoding = Encoding.Unicode;
+                // The body encoding is forced to UTF-8, the encoding the body is read back with,
+                // which overrides any "bodyencoding" value set earlier through SetFieldData.
+                msg.BodyEncoding = Encoding.UTF8;
                 // MimeKit builds its own message from the System.Net.Mail one. Changes made to msg
                 // after this point are not reflected in what is sent.
                 MimeKit.MimeMessage mimeMsg = MimeKit.MimeMessage.CreateFromMailMessage(msg);
@@ -1038,6 +1032,9 @@ namespace DaldaLio
 
                 if (retMsg != null)
                 {
+                    // Send and Insert answer with ids and labels only, so the stored message is
+                    // fetched to make its fields readable.
+                    retMsg = this.service.Users.Messages.Get(this.UserID, retMsg.Id).Execute();
                     recordID = retMsg.Id;
                     this.m_currentMessage = retMsg;
                 }
@@ -2693,14 +2690,14 @@ namespace DaldaLio
 
 
                     case "cc":
-                        if (header.Name == "CC")
+                        if (header.Name == "Cc")
                         {
                             retVal = header.Value;
                         }
                         break;
 
                     case "bcc":
-                        if (header.Name == "BCC")
+                        if (header.Name == "Bcc")
                         {
                             retVal = header.Value;
                         }
