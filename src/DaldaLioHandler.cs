@@ -1139,15 +1139,14 @@ namespace DaldaLio
                         else
                         {
                             // After creation, the handler's new folder becomes the current folder.
-                            // For a calendar, m_bOpenedCalendar stays false after ResetStateFlags,
-                            // so the handler's returned object must cast to CalendarListEntry
-                            // later.
                             m_objCurrentFolder = mailHandler.GetCurrentFolder();
                         }
                         break;
 
                     case "calendar":
-                        if (!m_bOpenedCalendar)
+                        // ResetStateFlags has cleared m_bOpenedCalendar, so the object's own type
+                        // tells a list entry from an opened Calendar.
+                        if (m_objCurrentFolder is CalendarListEntry)
                         {
                             retVal = calHandler.NewFolder((CalendarListEntry)m_objCurrentFolder, folderName);
                         }
@@ -1163,6 +1162,7 @@ namespace DaldaLio
                         else
                         {
                             m_objCurrentFolder = calHandler.GetCurrentFolder();
+                            m_bOpenedCalendar = true;
                         }
                         break;
 
@@ -1308,8 +1308,14 @@ namespace DaldaLio
                             m_recordsCalendar = ApplyCalendarFilter(m_recordsCalendar);
                         }
 
-                        // An empty merged list makes this index throw, and the catch reports the
-                        // empty result as a -400 exception instead of "END".
+                        if (m_recordsCalendar.Count == 0)
+                        {
+                            m_objCurrentRecord = null;
+                            m_objCurrentFolder = null;
+                            m_intRecordIdx = 0;
+                            retVal = "END";
+                            break;
+                        }
                         m_objCurrentRecord = m_recordsCalendar[0];
                         m_objCurrentFolder = null;
                         m_intRecordIdx = 0;
@@ -1476,11 +1482,17 @@ namespace DaldaLio
                         else
                         {
                             // The local filter is applied only when a filter string exists and the
-                            // folder returned records. An empty folder gives "END" without
-                            // filtering.
+                            // folder returned records. A filter that keeps none gives "END".
                             if (strFilter != "")
                             {
                                 m_recordsCalendar = ApplyCalendarFilter(m_recordsCalendar);
+                            }
+                            if (m_recordsCalendar.Count == 0)
+                            {
+                                m_objCurrentRecord = null;
+                                m_intRecordIdx = 0;
+                                retVal = "END";
+                                break;
                             }
                             m_objCurrentRecord = m_recordsCalendar[0];
                             m_intRecordIdx = 0;
@@ -1818,14 +1830,13 @@ namespace DaldaLio
                                         }
                                         break;
 
-                                    // timeMax compares the event end with ">" in the same way as
-                                    // timeMin.
+                                    // timeMax keeps events whose end is strictly before the value.
                                     case "timeMax":
                                         if (e.End.DateTime != null)
                                         {
-                                            include = (e.End.DateTime > Convert.ToDateTime(splitPair[1]));
+                                            include = (e.End.DateTime < Convert.ToDateTime(splitPair[1]));
                                         }
-                                        else if ((e.End.Date != null) && (Convert.ToDateTime(e.End.Date) > Convert.ToDateTime(splitPair[1])))
+                                        else if ((e.End.Date != null) && (Convert.ToDateTime(e.End.Date) < Convert.ToDateTime(splitPair[1])))
                                         {
                                             include = true;
                                         }
@@ -1936,9 +1947,9 @@ namespace DaldaLio
                                     case "timeMax":
                                         if (e.End.DateTime != null)
                                         {
-                                            include = (e.End.DateTime > Convert.ToDateTime(splitPair[1]));
+                                            include = (e.End.DateTime < Convert.ToDateTime(splitPair[1]));
                                         }
-                                        else if ((e.End.Date != null) && (Convert.ToDateTime(e.End.Date) > Convert.ToDateTime(splitPair[1])))
+                                        else if ((e.End.Date != null) && (Convert.ToDateTime(e.End.Date) < Convert.ToDateTime(splitPair[1])))
                                         {
                                             include = true;
                                         }
@@ -2151,7 +2162,9 @@ namespace DaldaLio
                 {
                     case "calendar":
                     case "event":
-                        obj = calHandler.OpenRecord(recordID);
+                        // A folder from the list is a CalendarListEntry, which GMCal does not
+                        // hold as its current folder, so its id is passed along.
+                        obj = calHandler.OpenRecord(recordID, (m_objCurrentFolder as CalendarListEntry)?.Id);
 
                         if (obj != null)
                         {

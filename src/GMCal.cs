@@ -681,14 +681,14 @@ namespace DaldaLio
         /// <summary>
         /// Opens a Record (i.e., an Event) object for purpose of getting data about that event, or updating it.
         /// </summary>
-        public Google.Apis.Calendar.v3.Data.Event OpenRecord(string eventID)
+        public Google.Apis.Calendar.v3.Data.Event OpenRecord(string eventID, string calendarID = null)
         {
             Google.Apis.Calendar.v3.Data.Event theEvent = null;
             try
             {
-                // Events are looked up only in the current folder, so OpenFolder or NewFolder must
-                // have run first.
-                if (m_currentFolder == null)
+                // Events are looked up in the given calendar, else in the current folder, which
+                // only OpenFolder or NewFolder set.
+                if (calendarID == null && m_currentFolder == null)
                 {
                     lastError.SetError("No current calendar opened", (int)GMConstants.gmGenericError, "");
                     return null;
@@ -696,7 +696,7 @@ namespace DaldaLio
 
                 // A missing event normally makes Execute throw rather than return null. That case
                 // then lands in the catch block with a generic error, and null is returned.
-                Google.Apis.Calendar.v3.Data.Event ev = service.Events.Get(m_currentFolder.Id, eventID).Execute();
+                Google.Apis.Calendar.v3.Data.Event ev = service.Events.Get(calendarID ?? m_currentFolder.Id, eventID).Execute();
                 if (ev == null)
                 {
                     lastError.SetError("No event found with that record ID", (int)GMConstants.gmGenericError, "");
