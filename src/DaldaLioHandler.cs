@@ -51,6 +51,7 @@ namespace DaldaLio
         private IList<Label>                m_foldersMail;              //!< List of mail folders for current account
         private IList<ContactGroup>         m_foldersContact;           //!< List of contact folders for current account
         private IList<TaskList>             m_foldersTask;              //!< List of task folders for current account
+        private IList<Google.Apis.Drive.v3.Data.File>     m_foldersDrive;   //!< List of Google Drive folders for current account
 
         private IList<Event>    m_recordsCalendar;                      //!< List of calendar events for current account
         private IList<Message>  m_recordsMail;                          //!< List of mail messages for current account
@@ -118,6 +119,7 @@ namespace DaldaLio
             m_foldersContact    = null;
             m_foldersMail       = null;
             m_foldersTask       = null;
+            m_foldersDrive      = null;
 
             m_recordsCalendar   = null;
             m_recordsContact    = null;
@@ -565,6 +567,19 @@ namespace DaldaLio
 
                         break;
 
+                    case "drive":
+                        ResetLists();
+
+                        m_foldersDrive = driveHandler.GetFolderList();
+
+                        retVal = m_foldersDrive[0].Id;
+
+                        m_objCurrentFolder = m_foldersDrive[m_intFolderIdx];
+
+                        m_strFolderType = folderType;
+
+                        break;
+
                     default:
                         lastError.SetError("Invalid folder type specified.", -16011, "GetFirstFolder");
                         retVal = "!!ERROR!!";
@@ -688,6 +703,26 @@ namespace DaldaLio
                         }
                         break;
 
+                    case "drive":
+                        if (m_foldersDrive == null)
+                        {
+                            retVal = "!!ERROR!!";
+                        }
+                        else
+                        {
+                            if (m_intFolderIdx + 1 >= m_foldersDrive.Count)
+                            {
+                                retVal = "END";
+                            }
+                            else
+                            {
+                                m_intFolderIdx++;
+                                m_objCurrentFolder = m_foldersDrive[m_intFolderIdx];
+                                retVal = ((Google.Apis.Drive.v3.Data.File)m_objCurrentFolder).Id;
+                            }
+                        }
+                        break;
+
                     // An unknown type leaves retVal empty rather than the error marker, and
                     // callers see only the error set here.
                     default:
@@ -740,7 +775,7 @@ namespace DaldaLio
                         obj = calHandler.OpenFolder(folderID);
 
                         // The handler returns null for an unknown ID, and only then is the folder
-                        // type left unchanged. Drive folders cannot be opened here.
+                        // type left unchanged.
                         if (obj != null)
                         {
                             m_strFolderType = "calendar";
@@ -777,6 +812,16 @@ namespace DaldaLio
                         if (obj != null)
                         {
                             m_strFolderType = "task";
+                            bSuccess = true;
+                        }
+                        break;
+
+                    case "drive":
+                        obj = driveHandler.OpenFolder(folderID);
+
+                        if (obj != null)
+                        {
+                            m_strFolderType = "drive";
                             bSuccess = true;
                         }
                         break;
@@ -908,7 +953,7 @@ namespace DaldaLio
                         break;
 
                     case "drive":
-                        retVal = driveHandler.GetCount((Google.Apis.Drive.v3.Data.FileList)m_objCurrentFolder);
+                        retVal = driveHandler.GetCount((Google.Apis.Drive.v3.Data.File)m_objCurrentFolder);
 
                         if (retVal < 0)
                         {
@@ -1000,7 +1045,7 @@ namespace DaldaLio
                         break;
 
                     case "drive":
-                        retVal = driveHandler.GetFolderProperty((Google.Apis.Drive.v3.Data.FileList)m_objCurrentFolder, propName);
+                        retVal = driveHandler.GetFolderProperty((Google.Apis.Drive.v3.Data.File)m_objCurrentFolder, propName);
                         if (retVal == "!!ERROR!!")
                         {
                             lastError.SetError(driveHandler.lastError);
@@ -1193,7 +1238,7 @@ namespace DaldaLio
                         break;
 
                     case "drive":
-                        retVal = driveHandler.NewFolder((Google.Apis.Drive.v3.Data.FileList)m_objCurrentFolder, folderName);
+                        retVal = driveHandler.NewFolder((Google.Apis.Drive.v3.Data.File)m_objCurrentFolder, folderName);
 
                         if (!retVal)
                         {
@@ -1533,7 +1578,7 @@ namespace DaldaLio
                         break;
 
                     case "drive":
-                        m_recordsDrive = driveHandler.GetRecordList((Google.Apis.Drive.v3.Data.FileList)m_objCurrentFolder);
+                        m_recordsDrive = driveHandler.GetRecordList((Google.Apis.Drive.v3.Data.File)m_objCurrentFolder);
 
                         if ((m_recordsDrive == null) || (m_recordsDrive.Count == 0))
                         {
@@ -2193,6 +2238,17 @@ namespace DaldaLio
                             bSuccess = true;
                         }
                         break;
+
+                    case "drive":
+                        obj = driveHandler.OpenRecord(recordID);
+
+                        if (obj != null)
+                        {
+                            m_strRecordType = "drive";
+                            m_bNewRecord = false;
+                            bSuccess = true;
+                        }
+                        break;
                 }
 
                 if (!bSuccess)
@@ -2539,9 +2595,6 @@ namespace DaldaLio
                         break;
 
                     case "drive":
-                        // The folder is cast to a Drive File here, while other Drive calls cast it
-                        // to FileList. The object held as current folder decides which call
-                        // succeeds.
                         retVal = driveHandler.SaveRecord((Google.Apis.Drive.v3.Data.File)m_objCurrentRecord, ((Google.Apis.Drive.v3.Data.File)m_objCurrentFolder).Id, optParam, m_bNewRecord);
 
                         if (retVal == "!!ERROR!!")

@@ -25,8 +25,9 @@ namespace DaldaLio
         public GMError lastError;
 
         private DriveService service;
+        private const string FolderMimeType = "application/vnd.google-apps.folder";
 
-        private FileList m_currentFolder; // folder
+        private File m_currentFolder; // folder
         public File m_currentFile; // record
         private FileList m_currentFiles;
 
@@ -54,7 +55,9 @@ namespace DaldaLio
                 this.service = new DriveService(new BaseClientService.Initializer()
                 {
                     HttpClientInitializer = credentials,
-                    ApplicationName = AppName
+                    ApplicationName = AppName,
+                    // Unset means Google's own Drive endpoint.
+                    BaseUri = Environment.GetEnvironmentVariable("DALDALIO_DRIVE_URL")
                 });
 
                 // A constructor never returns null, so this branch cannot run. Construction
@@ -71,30 +74,69 @@ namespace DaldaLio
                 throw;
             }
         }
-        public IList<FileList> GetFolderList()
+        /// <summary>
+        /// Every page of the files matching the query, with all their fields.
+        /// </summary>
+        private IList<File> ListFiles(string query)
         {
-            
-            return null;
+            FilesResource.ListRequest req = service.Files.List();
+            req.Q = query;
+            req.Fields = "nextPageToken, files(*)";
+            FileList files = req.Execute();
+            IList<File> fileList = files.Files;
+            while (files.NextPageToken != null)
+            {
+                req.PageToken = files.NextPageToken;
+                files = req.Execute();
+                foreach (File aFile in files.Files)
+                {
+                    fileList.Add(aFile);
+                }
+            }
+            return fileList;
         }
-        public IList<File> GetRecordList(FileList filelist)
+        public IList<File> GetFolderList()
         {
-            
-            return null;
+            return ListFiles("mimeType = '" + FolderMimeType + "' and trashed = false");
+        }
+        public IList<File> GetRecordList(File folder)
+        {
+            return ListFiles("'" + folder.Id + "' in parents and mimeType != '" + FolderMimeType + "' and trashed = false");
         }
         /// <summary>
-        /// Returns -1 rather than 0, so callers can tell "not counted" apart from an empty folder.
+        /// Returns -1 on failure rather than 0, so callers can tell "not counted" apart from an
+        /// empty folder.
         /// </summary>
-        public int GetCount(FileList calendar)
+        public int GetCount(File folder)
         {
-            return -1;
+            try
+            {
+                return GetRecordList(folder).Count;
+            }
+            catch (Exception ex)
+            {
+                lastError.SetError("Exception counting the records", (int)GMConstants.gmGenericError, ex.Message);
+                return -1;
+            }
         }
-        public string GetFolderProperty(FileList calendar, string propName)
+        public string GetFolderProperty(File folder, string propName)
         {
-            return "";
+            return GetFieldData(folder, propName);
         }
-        public FileList OpenFolder(string folderID)
+        public File OpenFolder(string folderID)
         {
-            return null;
+            try
+            {
+                FilesResource.GetRequest req = service.Files.Get(folderID);
+                req.Fields = "*";
+                m_currentFolder = req.Execute();
+                return m_currentFolder;
+            }
+            catch (Exception ex)
+            {
+                lastError.SetError("Folder not found", (int)GMConstants.gmNotFound, ex.Message);
+                return null;
+            }
         }
         public bool ClearDeletedRecords()
         {
@@ -117,11 +159,15 @@ namespace DaldaLio
         }
 
         
-        public bool NewFolder(FileList  folder, string folderName)
+        public bool NewFolder(File  folder, string folderName)
         {
             bool bSuccess = false;
             try
             { 
+                File newFolder = new File() { Name = folderName, MimeType = FolderMimeType, Parents = new List<string>() { folder.Id } };
+                FilesResource.CreateRequest req = service.Files.Create(newFolder);
+                req.Fields = "*";
+                m_currentFolder = req.Execute();
                 bSuccess = true;
 
             }
@@ -134,10 +180,9 @@ namespace DaldaLio
         }
 
         /// <summary>
-        /// Returns null and sets error -400 when no folder has been stored. m_currentFolder is
-        /// never assigned in this class, so that is always the outcome here.
+        /// Returns null and sets error -400 when no folder has been stored.
         /// </summary>
-        public FileList GetCurrentFolder()
+        public File GetCurrentFolder()
         {
             if (m_currentFolder == null)
             {
@@ -151,8 +196,18 @@ namespace DaldaLio
         // Record Actions
         public File OpenRecord(string eventID)
         {
-         
-            return null;
+            try
+            {
+                FilesResource.GetRequest req = service.Files.Get(eventID);
+                req.Fields = "*";
+                m_currentFile = req.Execute();
+                return m_currentFile;
+            }
+            catch (Exception ex)
+            {
+                lastError.SetError("No file found with that record ID", (int)GMConstants.gmNotFound, ex.Message);
+                return null;
+            }
         }
         public File NewRecord()
         {
@@ -169,15 +224,48 @@ namespace DaldaLio
 
             return newFile;
         }
+        /// <summary>
+        /// A trashed file counts as gone. A 404 answers false without touching lastError.
+        /// </summary>
         public bool RecordExists(string recordID)
         {
-
-            return false;
+            try
+            {
+                FilesResource.GetRequest req = service.Files.Get(recordID);
+                req.Fields = "id,trashed";
+                return req.Execute().Trashed != true;
+            }
+            catch (Google.GoogleApiException ex)
+            {
+                if (ex.HttpStatusCode != System.Net.HttpStatusCode.NotFound)
+                {
+                    lastError.SetError("Exception while testing for record existence", (int)GMConstants.gmGenericError, ex.Message);
+                }
+                return false;
+            }
         }
+        /// <summary>
+        /// Moves the file to the trash, or deletes it for good when bPermanent is true.
+        /// </summary>
         public bool DeleteRecord(string recordID, bool bPermanent)
         {
-       
-            return false;
+            try
+            {
+                if (bPermanent)
+                {
+                    service.Files.Delete(recordID).Execute();
+                }
+                else
+                {
+                    service.Files.Update(new File() { Trashed = true }, recordID).Execute();
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                lastError.SetError("Exception deleting a record", (int)GMConstants.gmGenericError, ex.Message);
+                return false;
+            }
         }
         /// <summary>
         /// Returns the sentinel "!!ERROR!!" instead of a record ID. Callers must compare against it
@@ -185,21 +273,120 @@ namespace DaldaLio
         /// </summary>
         public string SaveRecord(File file, string parentID, string optParams, bool newRecord)
         {
-        
-            return "!!ERROR!!";
+            try
+            {
+                File theOutputFile = null;
+                if (newRecord)
+                {
+                    file.Parents = new List<string>() { parentID };
+                    FilesResource.CreateRequest req = service.Files.Create(file);
+                    req.Fields = "*";
+                    theOutputFile = req.Execute();
+                }
+                else
+                {
+                    // Only the writable fields are sent; Drive refuses an update that carries
+                    // read-only ones such as id or parents.
+                    File patch = new File() { Name = file.Name, Description = file.Description, MimeType = file.MimeType, Starred = file.Starred, Trashed = file.Trashed };
+                    FilesResource.UpdateRequest req = service.Files.Update(patch, file.Id);
+                    req.Fields = "*";
+                    theOutputFile = req.Execute();
+                }
+                m_currentFile = theOutputFile;
+                return theOutputFile.Id;
+            }
+            catch (Exception ex)
+            {
+                lastError.SetError("Exception saving the record", (int)GMConstants.gmGenericError, ex.Message);
+                return "!!ERROR!!";
+            }
         }
         /// <summary>
-        /// Always reports success, even though no field is written.
+        /// Read-only and unknown names record an error and return false.
         /// </summary>
         public bool SetFieldData(File file, string field, string value)
         {
-
-            return true;
+            bool retVal = true;
+            try
+            {
+                switch (field.ToLower())
+                {
+                    case "name":
+                    case "title":
+                        file.Name = value;
+                        break;
+                    case "description":
+                        file.Description = value;
+                        break;
+                    case "mimetype":
+                        file.MimeType = value;
+                        break;
+                    case "starred":
+                        file.Starred = (value.ToLower() == "true");
+                        break;
+                    case "trashed":
+                        file.Trashed = (value.ToLower() == "true");
+                        break;
+                    case "id":
+                    case "resourcename":
+                    case "createdtime":
+                    case "created":
+                    case "modifiedtime":
+                    case "updated":
+                    case "parents":
+                    case "size":
+                        lastError.SetError("This field is read-only.", (int)GMConstants.gmReadOnlyField, field);
+                        retVal = false;
+                        break;
+                    default:
+                        lastError.SetError("Invalid field name specified", (int)GMConstants.gmInvalidFieldName, field);
+                        retVal = false;
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                lastError.SetError("Exception setting field data", (int)GMConstants.gmGenericError, ex.Message);
+                retVal = false;
+            }
+            return retVal;
         }
+        /// <summary>
+        /// Dates are local times in the current culture; parents are joined with "\n". An unknown
+        /// name records an error and returns "!!ERROR!!".
+        /// </summary>
         public string GetFieldData(File file, string field)
         {
-
-            return "";
+            switch (field.ToLower())
+            {
+                case "id":
+                case "resourcename":
+                    return file.Id;
+                case "name":
+                case "title":
+                    return file.Name;
+                case "description":
+                    return file.Description;
+                case "mimetype":
+                    return file.MimeType;
+                case "starred":
+                    return (file.Starred == true) ? "true" : "false";
+                case "trashed":
+                    return (file.Trashed == true) ? "true" : "false";
+                case "createdtime":
+                case "created":
+                    return Convert.ToString(file.CreatedTimeDateTimeOffset?.LocalDateTime);
+                case "modifiedtime":
+                case "updated":
+                    return Convert.ToString(file.ModifiedTimeDateTimeOffset?.LocalDateTime);
+                case "parents":
+                    return (file.Parents != null) ? string.Join("\n", file.Parents) : "";
+                case "size":
+                    return Convert.ToString(file.Size);
+                default:
+                    lastError.SetError("Invalid field name specified", (int)GMConstants.gmInvalidFieldName, field);
+                    return "!!ERROR!!";
+            }
         }
         
         #endregion
