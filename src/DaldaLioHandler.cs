@@ -939,10 +939,10 @@ namespace DaldaLio
                         break;
 
                     case "calendar":
-                        // m_bOpenedCalendar records which object type is held as the folder.
+                        // The object's own type tells which is held as the folder.
                         // GetFirstFolder and GetNextFolder store CalendarListEntry, while
                         // OpenFolder stores a Calendar. A cast to the wrong type throws.
-                        if (!m_bOpenedCalendar)
+                        if (m_objCurrentFolder is CalendarListEntry)
                         {
                             events = calHandler.GetRecordList(((CalendarListEntry)m_objCurrentFolder).Id, strFilter);
                         }
@@ -1030,7 +1030,7 @@ namespace DaldaLio
                         break;
 
                     case "calendar":
-                        if (!m_bOpenedCalendar)
+                        if (m_objCurrentFolder is CalendarListEntry)
                         {
                             retVal = calHandler.GetFolderProperty((CalendarListEntry)m_objCurrentFolder, propName);
                         }
@@ -1529,7 +1529,7 @@ namespace DaldaLio
                         break;
 
                     case "calendar":
-                        if (!m_bOpenedCalendar)
+                        if (m_objCurrentFolder is CalendarListEntry)
                         {
                             m_recordsCalendar = calHandler.GetRecordList(((CalendarListEntry)m_objCurrentFolder).Id, strFilter);
                         }
@@ -1873,7 +1873,7 @@ namespace DaldaLio
 
                         foreach (Event e in eventList)
                         {
-                            bool include = false;
+                            bool include = true;
 
                             foreach (string s in filters)
                             {
@@ -1889,9 +1889,9 @@ namespace DaldaLio
                                         {
                                             include = (e.Start.DateTime > Convert.ToDateTime(splitPair[1]));
                                         }
-                                        else if ((e.Start.Date != null) && (Convert.ToDateTime(e.Start.Date) > Convert.ToDateTime(splitPair[1])))
+                                        else
                                         {
-                                            include = true;
+                                            include = (e.Start.Date != null) && (Convert.ToDateTime(e.Start.Date) > Convert.ToDateTime(splitPair[1]));
                                         }
                                         break;
 
@@ -1901,9 +1901,9 @@ namespace DaldaLio
                                         {
                                             include = (e.End.DateTime < Convert.ToDateTime(splitPair[1]));
                                         }
-                                        else if ((e.End.Date != null) && (Convert.ToDateTime(e.End.Date) < Convert.ToDateTime(splitPair[1])))
+                                        else
                                         {
-                                            include = true;
+                                            include = (e.End.Date != null) && (Convert.ToDateTime(e.End.Date) < Convert.ToDateTime(splitPair[1]));
                                         }
                                         break;
 
@@ -1912,9 +1912,9 @@ namespace DaldaLio
                                         {
                                             include = (e.Updated > Convert.ToDateTime(splitPair[1]));
                                         }
-                                        else if ((e.Updated != null) && (Convert.ToDateTime(e.Updated) > Convert.ToDateTime(splitPair[1])))
+                                        else
                                         {
-                                            include = true;
+                                            include = (e.Updated != null) && (Convert.ToDateTime(e.Updated) > Convert.ToDateTime(splitPair[1]));
                                         }
                                         break;
 
@@ -1924,10 +1924,10 @@ namespace DaldaLio
                                     case "q":
                                     case "querystring":
                                     case "showdeleted":
-                                        include = true;
                                         break;
                                 }
-                                if (include)
+                                // Every part must hold: the first that fails drops the event.
+                                if (!include)
                                 {
                                     break;
                                 }
@@ -1990,7 +1990,7 @@ namespace DaldaLio
 
                         foreach (Event e in eventList)
                         {
-                            bool include = false;
+                            bool include = true;
 
                             foreach (string s in filters)
                             {
@@ -2003,9 +2003,9 @@ namespace DaldaLio
                                         {
                                             include = (e.Start.DateTime > Convert.ToDateTime(splitPair[1]));
                                         }
-                                        else if ((e.Start.Date != null) && (Convert.ToDateTime(e.Start.Date) > Convert.ToDateTime(splitPair[1])))
+                                        else
                                         {
-                                            include = true;
+                                            include = (e.Start.Date != null) && (Convert.ToDateTime(e.Start.Date) > Convert.ToDateTime(splitPair[1]));
                                         }
                                         break;
 
@@ -2014,9 +2014,9 @@ namespace DaldaLio
                                         {
                                             include = (e.End.DateTime < Convert.ToDateTime(splitPair[1]));
                                         }
-                                        else if ((e.End.Date != null) && (Convert.ToDateTime(e.End.Date) < Convert.ToDateTime(splitPair[1])))
+                                        else
                                         {
-                                            include = true;
+                                            include = (e.End.Date != null) && (Convert.ToDateTime(e.End.Date) < Convert.ToDateTime(splitPair[1]));
                                         }
                                         break;
 
@@ -2025,19 +2025,19 @@ namespace DaldaLio
                                         {
                                             include = (e.Updated > Convert.ToDateTime(splitPair[1]));
                                         }
-                                        else if ((e.Updated != null) && (Convert.ToDateTime(e.Updated) > Convert.ToDateTime(splitPair[1])))
+                                        else
                                         {
-                                            include = true;
+                                            include = (e.Updated != null) && (Convert.ToDateTime(e.Updated) > Convert.ToDateTime(splitPair[1]));
                                         }
                                         break;
 
                                     case "q":
                                     case "querystring":
                                     case "showdeleted":
-                                        include = true;
                                         break;
                                 }
-                                if (include)
+                                // Every part must hold: the first that fails drops the event.
+                                if (!include)
                                 {
                                     break;
                                 }
@@ -2586,7 +2586,7 @@ namespace DaldaLio
                         break;
 
                     case "calendar":
-                        if (!m_bOpenedCalendar)
+                        if (m_objCurrentFolder is CalendarListEntry)
                             retVal = calHandler.SaveRecord((Event)m_objCurrentRecord, ((CalendarListEntry)m_objCurrentFolder).Id, optParam, m_bNewRecord);
                         else
                             retVal = calHandler.SaveRecord((Event)m_objCurrentRecord, ((Google.Apis.Calendar.v3.Data.Calendar)m_objCurrentFolder).Id, optParam, m_bNewRecord);

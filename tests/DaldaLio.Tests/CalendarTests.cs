@@ -159,6 +159,50 @@ namespace DaldaLio.Tests
         }
 
         [Fact]
+        public void FilterPartsNarrowTogether()
+        {
+            DaldaLioHandler h = standIns.SignedIn();
+            string word = Guid.NewGuid().ToString("N");
+            NewCalendar(h, "Narrowed " + word);
+            string a = NewEvent(h, "A " + word, 0);
+            string b = NewEvent(h, "B", 3);
+            string c = NewEvent(h, "C " + word, 5);
+
+            Assert.True(h.FilterByField("timeMin", Day.AddMinutes(-30).ToString(), false));
+            Assert.True(h.FilterByField("timeMax", Day.AddHours(4.5).ToString(), true));
+            Assert.Equal(2, h.GetRecordCount());
+            Assert.Equal(new List<string> { a, b }, Walk(h, h.GetFirstRecord()));
+            Assert.True(h.FilterByField("timeMin", Day.AddHours(2.5).ToString(), false));
+            Assert.True(h.FilterByField("q", word, true));
+            Assert.Equal(1, h.GetRecordCount());
+            Assert.Equal(new List<string> { c }, Walk(h, h.GetFirstRecord()));
+        }
+
+        [Fact]
+        public void RefusedCallsLeaveCurrentCalendarUsable()
+        {
+            DaldaLioHandler h = standIns.SignedIn();
+            Assert.NotEqual("!!ERROR!!", h.GetFirstFolder("calendar"));
+            while (h.GetNextFolder() != "END") { }
+            Assert.True(h.NewFolder("Kept " + Guid.NewGuid()), h.GetLastError());
+            string calId = h.GetFolderProperty("id");
+            string id = NewEvent(h, "Kept", 1);
+
+            // The walk ends with the new calendar still current.
+            Assert.Equal("END", h.GetNextFolder());
+            Assert.Equal(1, h.GetRecordCount());
+            Assert.True(h.OpenFolder(calId, "calendar"), h.GetLastError());
+            Assert.False(h.OpenFolder("no-such-id", "calendar"));
+            Assert.False(h.NewFolder(""));
+
+            Assert.Equal(1, h.GetRecordCount());
+            Assert.Equal(calId, h.GetFolderProperty("id"));
+            Assert.Equal(id, h.GetFirstRecord());
+            Assert.True(h.SetFieldValue("summary", "Still kept", ""));
+            Assert.Equal(id, h.SaveRecord("dontsend"));
+        }
+
+        [Fact]
         public void DeletedEventLeavesWalkAndShowsAsCancelled()
         {
             DaldaLioHandler h = standIns.SignedIn();
