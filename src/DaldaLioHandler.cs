@@ -3429,6 +3429,10 @@ namespace DaldaLio
                     if (m_bNewRecord)
                     {
                         retVal = mailHandler.AddAttachment((MailMessage)m_objCurrentRecord, filePath, fileName);
+                        if (!retVal)
+                        {
+                            lastError.SetError(mailHandler.lastError);
+                        }
                     }
                     else
                     {

@@ -374,6 +374,9 @@ namespace DaldaLio
 
             try
             {                
+                // A label reached by the folder walk carries no counts, so the label is read
+                // again, as OpenFolder reads it.
+                folder = this.service.Users.Labels.Get(this.UserID, folder.Id).Execute();
                 // The property name is case-insensitive. Counts that are absent come back as "0",
                 // and an unknown name returns "!!ERROR!!" and sets lastError.
                 switch (propName.ToLower())
@@ -934,10 +937,11 @@ namespace DaldaLio
                     LabelIDsToRemove = null;
                 }
                 
-                // The message returned by the server becomes m_currentMessage. Later reads through
-                // that field see the server's copy, not the object that was passed in.
+                // The stored message, opened again after the save, becomes m_currentMessage. Later
+                // reads through that field see the server's copy, not the object that was passed in.
                 if (retMsg != null)
                 {
+                    retMsg = this.OpenRecord(retMsg.Id);
                     recordID = retMsg.Id;
                     this.m_currentMessage = retMsg;
                 }
@@ -1033,8 +1037,8 @@ namespace DaldaLio
                 if (retMsg != null)
                 {
                     // Send and Insert answer with ids and labels only, so the stored message is
-                    // fetched to make its fields readable.
-                    retMsg = this.service.Users.Messages.Get(this.UserID, retMsg.Id).Execute();
+                    // opened to make its fields and attachments readable.
+                    retMsg = this.OpenRecord(retMsg.Id);
                     recordID = retMsg.Id;
                     this.m_currentMessage = retMsg;
                 }
@@ -1177,7 +1181,7 @@ namespace DaldaLio
             try
             {
                 // The file is opened for the life of the attachment. Failures are recorded in
-                // lastError, but true is still returned, so callers must check lastError.
+                // lastError, and false is returned.
                 System.Net.Mail.Attachment newAttachment = new System.Net.Mail.Attachment(new FileStream(filePath, FileMode.Open), filename);
 
                 msg.Attachments.Add(newAttachment);
@@ -1185,6 +1189,7 @@ namespace DaldaLio
             catch (Exception ex)
             {
                 this.lastError.SetError("Exception adding attachment", GMError.GF_Error_400Misc, ex.Message);
+                retVal = false;
             }
 
             return retVal;
@@ -1201,8 +1206,8 @@ namespace DaldaLio
             {
                 if (ListAttachments != null)
                 {
-                    // This returns the count for the message last opened by OpenRecord. msg is not
-                    // inspected.
+                    // This returns the count for the message last opened by OpenRecord or saved,
+                    // which is the current record.
                     return ListAttachments.Count;
                 }
             }

@@ -56,7 +56,10 @@ namespace DaldaLio.Tests
             string id = h.SaveRecord("");
             Assert.Equal("Hello\nGrüße aus Köln", Body(h));
 
+            // The walk's label gives its real counts.
             Assert.Equal("INBOX", h.GetFirstFolder("mail"));
+            Assert.True(h.GetRecordCount() > 0);
+            Assert.Equal(h.GetRecordCount().ToString(), h.GetFolderProperty("messagestotal"));
             Assert.True(WalkTo(h, id), h.GetLastError());
             Assert.Contains(Me, h.GetFieldValue("from", ""));
             Assert.Equal(Me + ", bob@example.com", h.GetFieldValue("to", ""));
@@ -123,6 +126,7 @@ namespace DaldaLio.Tests
             Assert.True(h.OpenRecord(id, "mail"), h.GetLastError());
             Assert.True(h.SetFieldValue("labelids", labelId, ""));
             Assert.Equal(id, h.SaveRecord(""));
+            Assert.Equal(name, h.GetFieldValue("subject", ""));
 
             Assert.True(h.OpenFolder(labelId, "mail"), h.GetLastError());
             Assert.Equal("1", h.GetFolderProperty("messagestotal"));
@@ -168,7 +172,11 @@ namespace DaldaLio.Tests
             Assert.True(h.AddAttachment(data, "data.bin", false), h.GetLastError());
             Assert.True(h.AddAttachment(zipped.ToArray(), "zipped.txt", true), h.GetLastError());
             Assert.True(h.AddAttachment(path, "file.txt"), h.GetLastError());
+            Assert.False(h.AddAttachment("/no/such/file", "x.txt"));
+            Assert.Contains("Code: -400", h.GetLastError());
             string id = h.SaveRecord("dontsend");
+            Assert.Equal(3, h.GetAttachmentCount());
+            Assert.Equal("file.txt", h.GetAttachmentName(2));
 
             Assert.True(h.OpenRecord(id, "mail"), h.GetLastError());
             Assert.Equal(3, h.GetAttachmentCount());
