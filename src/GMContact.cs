@@ -670,6 +670,11 @@ namespace DaldaLio
                         imClient.FormattedProtocol = value;
                         break;
                     case "imprimary":
+                        // A new entry has no metadata yet.
+                        if (imClient.Metadata == null)
+                        {
+                            imClient.Metadata = new FieldMetadata();
+                        }
                         imClient.Metadata.Primary = Convert.ToBoolean(value);
                         break;
                     case "improtocol":
@@ -781,7 +786,7 @@ namespace DaldaLio
                 // directly is kept as given.
                 string formattedValue = string.Format("{0}{1}\n{2}{3}{4}",
                                          addr.StreetAddress,
-                                         ((addr.ExtendedAddress != "") ? "\n" + addr.ExtendedAddress : ""),
+                                         (!string.IsNullOrEmpty(addr.ExtendedAddress) ? "\n" + addr.ExtendedAddress : ""),
                                          addr.City,
                                          ", " + addr.Region,
                                          " " + addr.PostalCode);

@@ -79,6 +79,10 @@ namespace DaldaLio.Tests
             Assert.True(h.SetFieldValue("phonenumber", "555-0101", "mobile"));
             Assert.True(h.SetFieldValue("addressstreet", "2 High St", "home"));
             Assert.True(h.SetFieldValue("addresscity", "Oslo", "home"));
+            Assert.True(h.SetFieldValue("addressregion", "OS", "home"));
+            Assert.True(h.SetFieldValue("addresszip", "0150", "home"));
+            Assert.True(h.SetFieldValue("imusername", "bo." + tag, "work"));
+            Assert.True(h.SetFieldValue("imprimary", "True", "work"), h.GetLastError());
             Assert.True(h.SetFieldValue("organizationname", "Org" + tag, "work"));
             string id = h.SaveRecord("");
             Assert.StartsWith("people/", id);
@@ -91,6 +95,8 @@ namespace DaldaLio.Tests
             Assert.Equal("w" + tag + "@x.test", h.GetFieldValue("emailaddress", "work"));
             Assert.Equal("555-0101", h.GetFieldValue("phonenumber", "mobile"));
             Assert.Equal("Oslo", h.GetFieldValue("addresscity", "home"));
+            Assert.Equal("2 High St\nOslo, OS 0150", h.GetFieldValue("addressformatted", "home"));
+            Assert.Equal("true", h.GetFieldValue("imprimary", "work"));
             Assert.Equal("Org" + tag, h.GetFieldValue("organizationname", "work"));
             Assert.Contains(group.Replace("contactGroups/", ""), h.GetFieldValue("contactgroupmembership", ""));
 
