@@ -1420,7 +1420,8 @@ namespace DaldaLio
 
                     case "task":
                         taskHandler.OpenFolder("@default");
-                        m_recordsTask = taskHandler.GetRecordList(null, filter);
+                        // The handler answers null for an empty list, which counts 0.
+                        m_recordsTask = taskHandler.GetRecordList(null, filter) ?? new List<Task>();
 
                         if ((m_recordsTask == null) || (m_recordsTask.Count == 0))
                         {

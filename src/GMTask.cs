@@ -838,10 +838,8 @@ namespace DaldaLio
                         break;
 
                     case "completedraw":
-                        {
-                            DateTime dt = GMTask.FromRfc3339String(task.Completed);
-                            strRetVal = dt.ToString();
-                        }
+                        // The stored RFC 3339 text, as the setter takes it.
+                        strRetVal = task.Completed ?? "";
                         break;
 
                     case "deleted":
@@ -859,10 +857,8 @@ namespace DaldaLio
                         break;
 
                     case "dueraw":
-                        {
-                            DateTime dt = GMTask.FromRfc3339String(task.Due);
-                            strRetVal = dt.ToString();
-                        }
+                        // The stored RFC 3339 text, as the setter takes it.
+                        strRetVal = task.Due ?? "";
                         break;
 
                     case "hidden":
@@ -923,10 +919,8 @@ namespace DaldaLio
                         break;
 
                     case "updatedraw":
-                        {
-                            DateTime dt = GMTask.FromRfc3339String(task.Updated);
-                            strRetVal = dt.ToString();
-                        }
+                        // The stored RFC 3339 text, as the setter takes it.
+                        strRetVal = task.Updated ?? "";
                         break;
 
                     default:

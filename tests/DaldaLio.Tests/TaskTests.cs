@@ -89,6 +89,8 @@ namespace DaldaLio.Tests
             Assert.NotEqual("!!ERROR!!", id);
 
             Assert.True(handler.OpenRecord(id, "task"), handler.GetLastError());
+            Assert.Equal("2031-02-03T00:00:00.000Z", handler.GetFieldValue("dueraw", ""));
+            Assert.Equal("", handler.GetFieldValue("completedraw", ""));
             Assert.True(handler.SetFieldValue("status", "completed", ""), handler.GetLastError());
             Assert.Equal(id, handler.SaveRecord(""));
             Assert.True(handler.OpenRecord(id, "task"), handler.GetLastError());
@@ -129,6 +131,11 @@ namespace DaldaLio.Tests
             NewList(handler);
             Assert.Contains(id, Walk(handler, handler.GetAllRecords("task")));
             Assert.True(handler.OpenRecord(id, "task"), handler.GetLastError());
+
+            // A filter that keeps nothing leaves an empty list, which counts 0.
+            Assert.True(handler.FilterByField("dueMin", "2099-01-01", false), handler.GetLastError());
+            Assert.Equal("END", handler.GetAllRecords("task"));
+            Assert.Equal(0, handler.GetRecordCount());
         }
 
         [Fact]
