@@ -590,6 +590,14 @@ namespace DaldaLio
 
                         m_foldersDrive = driveHandler.GetFolderList();
 
+                        // A Drive with no folder ends the walk at once, as an empty record walk.
+                        if (m_foldersDrive.Count == 0)
+                        {
+                            m_strFolderType = folderType;
+                            retVal = "END";
+                            break;
+                        }
+
                         retVal = m_foldersDrive[0].Id;
 
                         m_objCurrentFolder = m_foldersDrive[m_intFolderIdx];

@@ -1,5 +1,6 @@
 // The host's part: reads one command a line from standard input, "Name|arg|arg...", calls the
 // DaldaLioHandler function of that name whose parameter count matches, and prints "Name => result".
+// Trailing optional parameters may be left out: they take their default values.
 using System.Reflection;
 using DaldaLio;
 
@@ -12,14 +13,15 @@ while ((line = Console.ReadLine()) != null)
     string[] parts = line.Split('|');
     string[] arguments = parts.Skip(1).ToArray();
     MethodInfo method = typeof(DaldaLioHandler).GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
-        .FirstOrDefault(m => m.Name == parts[0] && m.GetParameters().Length == arguments.Length);
+        .Where(m => m.Name == parts[0] && m.GetParameters().Length >= arguments.Length && m.GetParameters().Count(p => !p.IsOptional) <= arguments.Length)
+        .OrderBy(m => m.GetParameters().Length).FirstOrDefault();
     if (method == null)
     {
         Console.WriteLine(parts[0] + " => no such function with " + arguments.Length + " arguments");
         continue;
     }
     ParameterInfo[] parameters = method.GetParameters();
-    object[] values = new object[arguments.Length];
+    object[] values = parameters.Select(p => p.IsOptional ? p.DefaultValue : null).ToArray();
     for (int i = 0; i < arguments.Length; i++)
     {
         Type type = parameters[i].ParameterType.IsByRef ? parameters[i].ParameterType.GetElementType() : parameters[i].ParameterType;

@@ -128,10 +128,10 @@ public static class Program
     static Reply Revoke(Dictionary<string, string> query, Dictionary<string, string> form)
     {
         if (!query.TryGetValue("token", out var token)) form.TryGetValue("token", out token);
-        if (token != null && AccessTokens.Remove(token)) return Reply.Json(200, new JObject());
+        // either token of a sign-in ends the whole grant: its refresh token and every access token made from it
+        if (token != null && AccessTokens.TryGetValue(token, out var grant)) token = grant;
         if (token != null && RefreshTokens.Remove(token))
         {
-            // revoking a refresh token also revokes the access tokens made from it
             foreach (var a in AccessTokens.Where(p => p.Value == token).Select(p => p.Key).ToList()) AccessTokens.Remove(a);
             return Reply.Json(200, new JObject());
         }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text;
 using DaldaLio;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace DaldaLio.Tests
@@ -87,11 +88,17 @@ namespace DaldaLio.Tests
         [Fact]
         public void DisconnectRevokesTheTokenAndEndsTheSession()
         {
-            DaldaLioHandler handler = standIns.SignedIn();
+            JObject tokens = standIns.NewTokens();
+            DaldaLioHandler handler = new DaldaLioHandler();
+            Assert.True(handler.LoadSession(standIns.MacSession(tokens)), handler.GetLastError());
 
             Assert.True(handler.Disconnect(), handler.GetLastError());
             Assert.Equal("!!ERROR!!", handler.GetFirstFolder("mail"));
             Assert.Contains("Code: -16001", handler.GetLastError());
+
+            // The revoke ended the whole sign-in: its refresh token gets no new access token.
+            var refresh = new FormUrlEncodedContent(new Dictionary<string, string> { ["grant_type"] = "refresh_token", ["refresh_token"] = (string)tokens["refresh_token"] });
+            Assert.Contains("invalid_grant", new HttpClient().PostAsync(standIns.BaseUrl + "token", refresh).Result.Content.ReadAsStringAsync().Result);
 
             // A token that the sign-in service never issued can't be revoked.
             string unknown = Convert.ToBase64String(Encoding.UTF8.GetBytes("session_source=MAC&access_token=unknown&refresh_token=unknown&scope=x"));

@@ -30,6 +30,20 @@ namespace DaldaLio.Tests
         }
 
         [Fact]
+        public void WalkOfAnEmptyDriveEndsAndThenFindsANewFolder()
+        {
+            DaldaLioHandler h = standIns.SignedIn();
+            // Empties the Drive that other tests have filled.
+            for (string id = h.GetFirstFolder("drive"); id != "END"; id = h.GetFirstFolder("drive"))
+                Assert.True(h.DeleteRecord(id, true), h.GetLastError());
+            Assert.Equal("END", h.GetNextFolder());
+
+            Assert.True(h.OpenFolder("root", "drive"), h.GetLastError());
+            Assert.True(h.NewFolder("First " + Guid.NewGuid()), h.GetLastError());
+            Assert.Equal(h.GetFolderProperty("id"), h.GetFirstFolder("drive"));
+        }
+
+        [Fact]
         public void FilesSavedInANewFolderAreWalkedCountedAndRead()
         {
             DaldaLioHandler h = standIns.SignedIn();

@@ -49,10 +49,10 @@ namespace DaldaLio.Tests
             return JObject.Parse(http.PostAsync(BaseUrl + "token", form).Result.Content.ReadAsStringAsync().Result);
         }
 
-        /// <summary>A MAC-form session string (base64 of session_source=MAC&...) with new tokens.</summary>
-        public string MacSession()
+        /// <summary>A MAC-form session string (base64 of session_source=MAC&...) with the given or new tokens.</summary>
+        public string MacSession(JObject tokens = null)
         {
-            JObject tokens = NewTokens();
+            tokens ??= NewTokens();
             string session = "session_source=MAC&access_token=" + tokens["access_token"] + "&refresh_token=" + tokens["refresh_token"]
                            + "&scope=" + WebUtility.UrlEncode("https://mail.google.com/") + "&expires_in=3600&token_type=Bearer";
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(session));
