@@ -81,11 +81,6 @@ namespace DaldaLio
         private Object      m_objCurrentFolder;                         //!< Pointer to current folder object
 
         private bool        m_bNewRecord;                               //!< Are we working with a new record
-        /// <summary>
-        /// True when the folder came from OpenFolder as a Calendar object, false when it is a
-        /// CalendarListEntry from the folder list.
-        /// </summary>
-        private bool        m_bOpenedCalendar;                          //!< Are we working with the primary calendar
         private bool        m_bFilterByLastMod;                         //!< Get records by last modified
         private bool        m_bFilterByString;                          //!< Filtering using a large string filter
         private bool        m_bLogging;                                 //!< Is logging enabled?
@@ -146,7 +141,6 @@ namespace DaldaLio
         private void ResetStateFlags()
         {
             m_bNewRecord        = false;
-            m_bOpenedCalendar   = false;
             m_bFilterByLastMod  = false;
             m_bFilterByString   = false;
             // Logging is cleared too, so every call that resets state flags also marks logging as
@@ -551,9 +545,6 @@ namespace DaldaLio
                         retVal = m_foldersCalendar[0].Id;
 
                         m_objCurrentFolder = m_foldersCalendar[m_intFolderIdx];
-                        // The folder list holds CalendarListEntry objects, so the Calendar-type
-                        // branches elsewhere must not be used for it.
-                        m_bOpenedCalendar = false;
                         m_strFolderType = "calendar";
 
                         break;
@@ -593,6 +584,7 @@ namespace DaldaLio
                         // A Drive with no folder ends the walk at once, as an empty record walk.
                         if (m_foldersDrive.Count == 0)
                         {
+                            m_objCurrentFolder = null;
                             m_strFolderType = folderType;
                             retVal = "END";
                             break;
@@ -686,7 +678,6 @@ namespace DaldaLio
                                 retVal = ((CalendarListEntry)m_objCurrentFolder).Id;
                             }
                         }
-                        m_bOpenedCalendar = false;
                         break;
 
                     case "contact":
@@ -806,9 +797,8 @@ namespace DaldaLio
                         if (obj != null)
                         {
                             m_strFolderType = "calendar";
-                            // OpenFolder holds a Calendar object, not a list entry. The flag tells
-                            // later casts which type to use.
-                            m_bOpenedCalendar = true;
+                            // OpenFolder holds a Calendar object, not a list entry; later casts
+                            // go by the object's own type.
                             bSuccess = true;
                         }
                         break;
@@ -1216,8 +1206,7 @@ namespace DaldaLio
                         break;
 
                     case "calendar":
-                        // ResetStateFlags has cleared m_bOpenedCalendar, so the object's own type
-                        // tells a list entry from an opened Calendar.
+                        // The object's own type tells a list entry from an opened Calendar.
                         if (m_objCurrentFolder is CalendarListEntry)
                         {
                             retVal = calHandler.NewFolder((CalendarListEntry)m_objCurrentFolder, folderName);
@@ -1234,7 +1223,6 @@ namespace DaldaLio
                         else
                         {
                             m_objCurrentFolder = calHandler.GetCurrentFolder();
-                            m_bOpenedCalendar = true;
                         }
                         break;
 
@@ -1431,7 +1419,7 @@ namespace DaldaLio
                         // The handler answers null for an empty list, which counts 0.
                         m_recordsTask = taskHandler.GetRecordList(null, filter) ?? new List<Task>();
 
-                        if ((m_recordsTask == null) || (m_recordsTask.Count == 0))
+                        if (m_recordsTask.Count == 0)
                         {
                             m_objCurrentRecord = null;
                             m_objCurrentFolder = null;
