@@ -765,10 +765,11 @@ namespace DaldaLio
             {
                 try
                 {
-                    credential.RefreshTokenAsync(CancellationToken.None);
+                    // .Wait() and .Result block until the refresh and then the revoke finish, so a
+                    // refused refresh ends in the catch below and can't delete a later saved token.
+                    credential.RefreshTokenAsync(CancellationToken.None).Wait();
 
-                    // .Result blocks until the revoke finishes. On success the shared static
-                    // credential is cleared for all instances.
+                    // On success the shared static credential is cleared for all instances.
                     Task<bool> revokeTask = credential.RevokeTokenAsync(CancellationToken.None);
                     if (revokeTask.Result)
                     {
