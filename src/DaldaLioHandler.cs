@@ -388,8 +388,17 @@ namespace DaldaLio
 
                 ResetStateFlags();
 
-                //-- Get list of accounts
-                IList<User> accts = service.Users.List().Execute().UsersValue;
+                //-- Get list of accounts of the signed-in user's own customer, page by page
+                var request = service.Users.List();
+                request.Customer = "my_customer";
+                List<User> accts = new List<User>();
+                Users page;
+                do
+                {
+                    page = request.Execute();
+                    accts.AddRange(page.UsersValue);
+                    request.PageToken = page.NextPageToken;
+                } while (page.NextPageToken != null);
 
                 //-- If at least one account returned, save information to retrieve individual folders
                 m_objCurrentAccount = accts[0];
@@ -533,7 +542,7 @@ namespace DaldaLio
 
                         m_objCurrentFolder = m_foldersMail[m_intFolderIdx];
 
-                        m_strFolderType = folderType;
+                        m_strFolderType = "mail";
                         
                         break;
 
@@ -558,7 +567,7 @@ namespace DaldaLio
 
                         m_objCurrentFolder = m_foldersContact[m_intFolderIdx];
 
-                        m_strFolderType = folderType;
+                        m_strFolderType = "contact";
 
                         break;
 
@@ -572,7 +581,7 @@ namespace DaldaLio
                         m_objCurrentFolder = m_foldersTask[m_intFolderIdx];
                         taskHandler.OpenFolder(retVal);
 
-                        m_strFolderType = folderType;
+                        m_strFolderType = "task";
 
                         break;
 
@@ -585,7 +594,7 @@ namespace DaldaLio
                         if (m_foldersDrive.Count == 0)
                         {
                             m_objCurrentFolder = null;
-                            m_strFolderType = folderType;
+                            m_strFolderType = "drive";
                             retVal = "END";
                             break;
                         }
@@ -594,7 +603,7 @@ namespace DaldaLio
 
                         m_objCurrentFolder = m_foldersDrive[m_intFolderIdx];
 
-                        m_strFolderType = folderType;
+                        m_strFolderType = "drive";
 
                         break;
 
@@ -1315,12 +1324,12 @@ namespace DaldaLio
                     case "mail":
                         m_recordsMail = mailHandler.GetRecordList(null, filter);
 
-                        // No records gives "END" and leaves the previous record type in place, so
-                        // GetNextRecord may continue on an older list.
                         if ((m_recordsMail == null) || (m_recordsMail.Count == 0))
                         {
                             m_objCurrentRecord = null;
                             m_objCurrentFolder = null;
+                            m_strRecordType = "mail";
+                            m_strFolderType = "mail";
                             m_intRecordIdx = 0;
                             
                             retVal = "END";
@@ -1372,6 +1381,8 @@ namespace DaldaLio
                         {
                             m_objCurrentRecord = null;
                             m_objCurrentFolder = null;
+                            m_strRecordType = "calendar";
+                            m_strFolderType = "calendar";
                             m_intRecordIdx = 0;
                             retVal = "END";
                             break;
@@ -2310,8 +2321,7 @@ namespace DaldaLio
         //
         public bool NewRecord(string module)
         {
-            // Starts true, so paths that do not set it report success. The Drive branch sets an
-            // error on failure but leaves the result true.
+            // Starts true, so paths that do not set it report success.
             bool retVal = true;
             ClearError();
 
@@ -2418,6 +2428,7 @@ namespace DaldaLio
                         if (m_objCurrentRecord == null)
                         {
                             lastError.SetError(driveHandler.lastError);
+                            retVal = false;
                         }
                         m_bNewRecord = true;
                         break;
@@ -2568,7 +2579,7 @@ namespace DaldaLio
                         if (m_bNewRecord)
                             retVal = mailHandler.SaveRecord((MailMessage)m_objCurrentRecord, optParam, m_bNewRecord);
                         else
-                            retVal = mailHandler.SaveRecord((Message)m_objCurrentRecord, ((Label)m_objCurrentFolder).Id, optParam, m_bNewRecord);
+                            retVal = mailHandler.SaveRecord((Message)m_objCurrentRecord, ((Label)m_objCurrentFolder)?.Id, optParam, m_bNewRecord);
 
                         if (retVal == "!!ERROR!!")
                         {
@@ -2585,8 +2596,10 @@ namespace DaldaLio
                     case "calendar":
                         if (m_objCurrentFolder is CalendarListEntry)
                             retVal = calHandler.SaveRecord((Event)m_objCurrentRecord, ((CalendarListEntry)m_objCurrentFolder).Id, optParam, m_bNewRecord);
-                        else
+                        else if (m_objCurrentFolder != null)
                             retVal = calHandler.SaveRecord((Event)m_objCurrentRecord, ((Google.Apis.Calendar.v3.Data.Calendar)m_objCurrentFolder).Id, optParam, m_bNewRecord);
+                        else // reached through GetAllRecords, which leaves no folder open: saved in the calendar that holds it
+                            retVal = calHandler.SaveRecord((Event)m_objCurrentRecord, calHandler.GetFolderList().First(f => calHandler.OpenRecord(((Event)m_objCurrentRecord).Id, f.Id) != null).Id, optParam, m_bNewRecord);
 
                         if (retVal == "!!ERROR!!")
                         {
@@ -2960,7 +2973,7 @@ namespace DaldaLio
                 {
                     lastError.SetError("System not authenticated. Please authenticate with Google before proceeding.", -16001, "FilterByField");
 
-                    return retVal;
+                    return false;
                 }
 
                 // With appendToFilter false, the previous filter string is discarded before the
@@ -3111,11 +3124,12 @@ namespace DaldaLio
                 // any filter state changes.
                 DateTime dtLastMod = Convert.ToDateTime(timestamp);
 
+                // Contacts carry no last-modified time to filter on, so their folders take the
+                // default branch's error.
                 switch (m_strFolderType)
                 {
                     case "mail":
                     case "calendar":
-                    case "contact":
                         m_bFilterByLastMod = true;
                         m_strFilterLastMod = dtLastMod.ToString();
                         retVal = true;
@@ -3393,6 +3407,11 @@ namespace DaldaLio
                 if (m_strRecordType.ToLower() == "mail")
                 {
                     retVal = mailHandler.AddAttachment((MailMessage)m_objCurrentRecord, attachData, fileName, isCompressed);
+
+                    if (!retVal)
+                    {
+                        lastError.SetError(mailHandler.lastError);
+                    }
                 }
                 else
                 {
@@ -3588,9 +3607,8 @@ namespace DaldaLio
                 }
                 else
                 {
-                    // This branch sets an error but leaves retVal true, so the result alone does
-                    // not show that no mail was open.
                     lastError.SetError("No mail record currently opened.", -16007, "");
+                    retVal = false;
                 }
             }
             catch (System.Exception e)
@@ -3626,7 +3644,8 @@ namespace DaldaLio
                     return false;
                 }
 
-                MailMessage msg = new MailMessage();
+                // Disposing the message closes the attachment files it opened.
+                using MailMessage msg = new MailMessage();
                 // Recipient lists are separated by ';'. Each part must be a valid address, because
                 // MailAddressCollection.Add throws on a malformed one and the whole send fails.
                 string[] split = to.Split(new Char[] { ';' });

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using Google.Apis.Admin.Directory.directory_v1.Data;
 using Google.Apis.Services;
 using Newtonsoft.Json;
@@ -40,7 +41,29 @@ namespace Google.Apis.Admin.Directory.directory_v1
 
         public class ListRequest
         {
-            public Data.Users Execute() => new Data.Users { UsersValue = DirectoryService.LoadUsers() };
+            public string Customer { get; set; }
+
+            public string Domain { get; set; }
+
+            public string PageToken { get; set; }
+
+            /// <summary>A page holds 100 users unless the caller asks for another size.</summary>
+            public int? MaxResults { get; set; }
+
+            /// <summary>The users of one page; 400 when neither a customer nor a domain is named.</summary>
+            public Data.Users Execute()
+            {
+                if (String.IsNullOrEmpty(Customer) && String.IsNullOrEmpty(Domain))
+                    throw new Google.GoogleApiException("admin", "Bad Request") { HttpStatusCode = HttpStatusCode.BadRequest };
+                IList<User> users = DirectoryService.LoadUsers();
+                int start = String.IsNullOrEmpty(PageToken) ? 0 : Int32.Parse(PageToken);
+                int next = start + (MaxResults ?? 100);
+                return new Data.Users
+                {
+                    UsersValue = users.Skip(start).Take(next - start).ToList(),
+                    NextPageToken = next < users.Count ? next.ToString() : null,
+                };
+            }
         }
     }
 }
@@ -56,5 +79,7 @@ namespace Google.Apis.Admin.Directory.directory_v1.Data
     public class Users
     {
         [JsonProperty("users")] public IList<User> UsersValue { get; set; }
+
+        [JsonProperty("nextPageToken")] public string NextPageToken { get; set; }
     }
 }

@@ -56,6 +56,26 @@ namespace DaldaLio.Tests
         }
 
         [Fact]
+        public void AccountsOfEveryPageAreListed()
+        {
+            DaldaLioHandler handler = standIns.SignedIn();
+            string old = Environment.GetEnvironmentVariable("STUB_DIRECTORY_USERS");
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, "{ \"users\": [" + String.Join(",", Enumerable.Range(1, 101).Select(i => "{ \"id\": \"u" + i + "\", \"primaryEmail\": \"alice@example.com\" }")) + "] }");
+            Environment.SetEnvironmentVariable("STUB_DIRECTORY_USERS", path);
+            try
+            {
+                Assert.Equal("u1", handler.GetFirstAccount());
+                Assert.True(handler.OpenAccount("u101"), handler.GetLastError());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("STUB_DIRECTORY_USERS", old);
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void SetLoggerWritesLinesUntilSwitchedOff()
         {
             // On Linux the backslashes are part of one file name, relative to the working

@@ -240,6 +240,12 @@ namespace DaldaLio.Tests
             Assert.NotEqual("!!ERROR!!", h.GetFirstFolder("calendar"));
             Assert.True(h.FilterByField("q", word, false));
             Assert.Equal(new List<string> { inPrimary, inOther }, Walk(h, h.GetAllRecords("calendar")));
+
+            // A record reached this way is saved in the calendar that holds it.
+            Assert.Equal(inPrimary, h.GetAllRecords("calendar"));
+            Assert.Equal(inOther, h.GetNextRecord());
+            Assert.True(h.SetFieldValue("summary", "Saved " + word, ""));
+            Assert.Equal(inOther, h.SaveRecord("dontsend"));
             Assert.True(h.FilterByField("q", Guid.NewGuid().ToString("N"), false));
             Assert.Equal("END", h.GetAllRecords("calendar"));
         }

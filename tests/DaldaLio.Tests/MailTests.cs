@@ -135,6 +135,20 @@ namespace DaldaLio.Tests
         }
 
         [Fact]
+        public void MailReachedThroughGetAllRecordsIsSaved()
+        {
+            DaldaLioHandler h = standIns.SignedIn();
+            string subject = "All " + Guid.NewGuid();
+            string id = NewMail(h, subject, "");
+            Assert.True(h.FilterByField("subject", subject, false));
+            Assert.Equal(id, h.GetAllRecords("mail"));
+            Assert.True(h.SetFieldValue("labelids", "STARRED", ""));
+            Assert.Equal(id, h.SaveRecord(""));
+            Assert.True(h.OpenFolder("STARRED", "mail"), h.GetLastError());
+            Assert.True(WalkTo(h, id));
+        }
+
+        [Fact]
         public void MailIsNotDeletedButTrashedAndCleared()
         {
             DaldaLioHandler h = standIns.SignedIn();
