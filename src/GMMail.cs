@@ -122,8 +122,11 @@ namespace DaldaLio
 
         public static string Decode(string text)
         {
-            var base64EncodedBytes = System.Convert.FromBase64String(text);
-            return System.Text.Encoding.UTF8.GetString(base64EncodedBytes).Replace('-', '+').Replace('/', '_');
+            // URL-safe Base64 ('-', '_', no '=' padding, as Encode writes it) is mapped back to the
+            // standard form and its padding restored before decoding; the decoded text is kept as is.
+            text = text.Replace('-', '+').Replace('_', '/');
+            var base64EncodedBytes = System.Convert.FromBase64String(text.PadRight(text.Length + (4 - text.Length % 4) % 4, '='));
+            return System.Text.Encoding.UTF8.GetString(base64EncodedBytes);
         }
 
 
@@ -1165,6 +1168,7 @@ namespace DaldaLio
             {
                 this.WriteLog("ERROR - Exception adding attachment: " + ex.Message);
                 this.lastError.SetError("Exception adding attachment", GMError.GF_Error_400Misc, ex.Message);
+                retVal = false;
             }
 
             this.WriteLog("Exiting the AddAttachment subroutine.");
