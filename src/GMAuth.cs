@@ -276,15 +276,26 @@ namespace DaldaLio
             req.ContentType = "application/x-www-form-urlencoded";
             req.ContentLength = data.Length;
 
-            Stream reqStream = req.GetRequestStream();
-            reqStream.Write(data, 0, data.Length);
-            reqStream.Close();
-            WebResponse webResponse = req.GetResponse();
+            WebResponse webResponse;
+            try
+            {
+                Stream reqStream = req.GetRequestStream();
+                reqStream.Write(data, 0, data.Length);
+                reqStream.Close();
+                webResponse = req.GetResponse();
+            }
+            catch (WebException e)
+            {
+                // A refused code (4xx/5xx, e.g. expired or already used) is reported like the
+                // other failures, and Authenticate then deletes the extracted secrets.
+                lastError.SetError("Authentication Error", -16009, "Failed to exchange authorization code for access token. " + e.Message);
+                return false;
+            }
             HttpStatusCode statusCode = ((HttpWebResponse)webResponse).StatusCode;
 
             string tokenResponseString = "";
             // Only the success codes read the body. GetResponse throws on 4xx and 5xx statuses
-            // before this point, so the default branch sees only other codes, and those leave
+            // (caught above), so the default branch sees only other codes, and those leave
             // tokenResponseString empty.
             switch (statusCode)
             {
@@ -324,6 +335,7 @@ namespace DaldaLio
                         break;
                     }
             }
+            webResponse.Close();
 
             // An empty body is treated as a failed exchange, even when the status code was a
             // success.

@@ -58,6 +58,14 @@ namespace DaldaLio.Tests
 
             Assert.False(handler.Authorize(true, ""));
             Assert.Contains("Code: -16009", handler.GetLastError());
+
+            // The token endpoint refuses a code with no value (400): reported like the other
+            // failures, and the extracted client secrets are deleted.
+            string refused = Convert.ToBase64String(Encoding.UTF8.GetBytes("iss=https://accounts.google.com&code=&scope=https://mail.google.com/"));
+            Assert.False(handler.Authorize(true, refused));
+            Assert.Contains("Code: -16009", handler.GetLastError());
+            string secrets = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\PCINC\GMANIPULATOR\DaldaLio";
+            Assert.False(File.Exists(Path.Combine(secrets, "auth2.json")));
         }
 
         [Fact]
