@@ -210,9 +210,18 @@ namespace DaldaLio
         {
             bool success = true;
             // The response arrives base64-encoded and decodes to a query string such as
-            // "iss=...&code=...&scope=...". Input that is not valid base64 throws here and is not
-            // reported through lastError.
-            byte[] data = Convert.FromBase64String(response);
+            // "iss=...&code=...&scope=...". Input that is not valid base64 is reported through
+            // lastError.
+            byte[] data;
+            try
+            {
+                data = Convert.FromBase64String(response);
+            }
+            catch (FormatException)
+            {
+                lastError.SetError("Authentication Error", -16009, "Invalid token response string provided.");
+                return false;
+            }
             string parseResponseString = UTF8Encoding.UTF8.GetString(data);
 
             // A missing "code=" marks the result as failed, but the loop below still runs and
@@ -442,7 +451,7 @@ namespace DaldaLio
                     Scope = tokenAccessScope,
                     TokenType = strTokenType,
                     Issued = DateTime.Parse(strIssued),
-                    IssuedUtc = DateTime.Parse(strIssuedUTC)
+                    IssuedUtc = DateTime.Parse(strIssuedUTC).ToUniversalTime()
                 };
 
                 // The user id is empty here, while the browser flow and LoadSession use "user".
@@ -497,6 +506,7 @@ namespace DaldaLio
                     DateTime dtTimeBegin = DateTime.Now;
                     bool threadDone = false;
                     bool cancelOrTimeout = false;
+                    string failure = null;
 
                     // Runs the broker on its own thread so that calling .Result cannot deadlock on
                     // the caller's synchronization context. The one-minute CancelAfter bounds how
@@ -521,11 +531,12 @@ namespace DaldaLio
 
                                 var token = cred.Token;
                             }
-                            catch (Exception)
+                            catch (Exception e)
                             {
-                                // Any failure, cancellation included, is reported as a timeout.
-                                // cred stays null in that case.
-                                cancelOrTimeout = true;
+                                // A cancellation is reported as a timeout, any other failure
+                                // (e.g. access denied) with its own message. cred stays null.
+                                cancelOrTimeout = cts2.IsCancellationRequested;
+                                failure = (e.InnerException ?? e).Message;
                             }
 
                             threadDone = true;
@@ -560,7 +571,7 @@ namespace DaldaLio
                         }
                         else
                         {                        
-                            lastError.SetError("Authentication Error", -16009, "Credentials failed to save. Try authenticating again.");
+                            lastError.SetError("Authentication Error", -16009, failure ?? "Credentials failed to save. Try authenticating again.");
                         }
                     }
                 }
