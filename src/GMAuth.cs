@@ -440,6 +440,8 @@ namespace DaldaLio
                     ClientId = ClientID,
                     ClientSecret = ClientSecret
                 });
+                // The broker's store, so a refresh updates the saved token and a revoke deletes it.
+                initializer.DataStore = new FileDataStore(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\PCINC\GMANIPULATOR\DaldaLio\.credentials", "quickstart.json"), true);
 
                 GoogleAuthorizationCodeFlow flow = new GoogleAuthorizationCodeFlow(initializer);
                 String tokenAccessScope = scopes;
@@ -454,9 +456,9 @@ namespace DaldaLio
                     IssuedUtc = DateTime.Parse(strIssuedUTC).ToUniversalTime()
                 };
 
-                // The user id is empty here, while the browser flow and LoadSession use "user".
-                // The token is saved by hand below under the "user" key.
-                credential = new UserCredential(flow, "", initialToken);
+                // The user id is "user", as in the browser flow and LoadSession. The token is
+                // saved by hand below under that key.
+                credential = new UserCredential(flow, "user", initialToken);
                 if (credential != null)
                 {
                     //we were successful, save the token                  

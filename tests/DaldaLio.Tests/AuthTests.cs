@@ -56,6 +56,11 @@ namespace DaldaLio.Tests
             Assert.True(handler.Authorize(true, response), handler.GetLastError());
             Assert.NotEqual("!!ERROR!!", handler.GetFirstFolder("task"));
 
+            // Disconnect revokes the sign-in and drops its saved token, so the next sign-in is new.
+            Assert.True(handler.Disconnect(), handler.GetLastError());
+            Assert.True(handler.Authorize(), handler.GetLastError());
+            Assert.True(handler.Disconnect(), handler.GetLastError());
+
             Assert.False(handler.Authorize(true, ""));
             Assert.Contains("Code: -16009", handler.GetLastError());
 
