@@ -210,9 +210,18 @@ namespace DaldaLio
         {
             bool success = true;
             // The response arrives base64-encoded and decodes to a query string such as
-            // "iss=...&code=...&scope=...". Input that is not valid base64 throws here and is not
-            // reported through lastError.
-            byte[] data = Convert.FromBase64String(response);
+            // "iss=...&code=...&scope=...". Input that is not valid base64 is reported through
+            // lastError.
+            byte[] data;
+            try
+            {
+                data = Convert.FromBase64String(response);
+            }
+            catch (FormatException)
+            {
+                lastError.SetError("Authentication Error", -16009, "Invalid token response string provided.");
+                return false;
+            }
             string parseResponseString = UTF8Encoding.UTF8.GetString(data);
 
             // A missing "code=" marks the result as failed, but the loop below still runs and
@@ -276,15 +285,26 @@ namespace DaldaLio
             req.ContentType = "application/x-www-form-urlencoded";
             req.ContentLength = data.Length;
 
-            Stream reqStream = req.GetRequestStream();
-            reqStream.Write(data, 0, data.Length);
-            reqStream.Close();
-            WebResponse webResponse = req.GetResponse();
+            WebResponse webResponse;
+            try
+            {
+                Stream reqStream = req.GetRequestStream();
+                reqStream.Write(data, 0, data.Length);
+                reqStream.Close();
+                webResponse = req.GetResponse();
+            }
+            catch (WebException e)
+            {
+                // A refused code (4xx/5xx, e.g. expired or already used) is reported like the
+                // other failures, and Authenticate then deletes the extracted secrets.
+                lastError.SetError("Authentication Error", -16009, "Failed to exchange authorization code for access token. " + e.Message);
+                return false;
+            }
             HttpStatusCode statusCode = ((HttpWebResponse)webResponse).StatusCode;
 
             string tokenResponseString = "";
             // Only the success codes read the body. GetResponse throws on 4xx and 5xx statuses
-            // before this point, so the default branch sees only other codes, and those leave
+            // (caught above), so the default branch sees only other codes, and those leave
             // tokenResponseString empty.
             switch (statusCode)
             {
@@ -324,6 +344,7 @@ namespace DaldaLio
                         break;
                     }
             }
+            webResponse.Close();
 
             // An empty body is treated as a failed exchange, even when the status code was a
             // success.
@@ -419,6 +440,8 @@ namespace DaldaLio
                     ClientId = ClientID,
                     ClientSecret = ClientSecret
                 });
+                // The broker's store, so a refresh updates the saved token and a revoke deletes it.
+                initializer.DataStore = new FileDataStore(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\PCINC\GMANIPULATOR\DaldaLio\.credentials", "quickstart.json"), true);
 
                 GoogleAuthorizationCodeFlow flow = new GoogleAuthorizationCodeFlow(initializer);
                 String tokenAccessScope = scopes;
@@ -430,12 +453,12 @@ namespace DaldaLio
                     Scope = tokenAccessScope,
                     TokenType = strTokenType,
                     Issued = DateTime.Parse(strIssued),
-                    IssuedUtc = DateTime.Parse(strIssuedUTC)
+                    IssuedUtc = DateTime.Parse(strIssuedUTC).ToUniversalTime()
                 };
 
-                // The user id is empty here, while the browser flow and LoadSession use "user".
-                // The token is saved by hand below under the "user" key.
-                credential = new UserCredential(flow, "", initialToken);
+                // The user id is "user", as in the browser flow and LoadSession. The token is
+                // saved by hand below under that key.
+                credential = new UserCredential(flow, "user", initialToken);
                 if (credential != null)
                 {
                     //we were successful, save the token                  
@@ -485,6 +508,7 @@ namespace DaldaLio
                     DateTime dtTimeBegin = DateTime.Now;
                     bool threadDone = false;
                     bool cancelOrTimeout = false;
+                    string failure = null;
 
                     // Runs the broker on its own thread so that calling .Result cannot deadlock on
                     // the caller's synchronization context. The one-minute CancelAfter bounds how
@@ -509,11 +533,12 @@ namespace DaldaLio
 
                                 var token = cred.Token;
                             }
-                            catch (Exception)
+                            catch (Exception e)
                             {
-                                // Any failure, cancellation included, is reported as a timeout.
-                                // cred stays null in that case.
-                                cancelOrTimeout = true;
+                                // A cancellation is reported as a timeout, any other failure
+                                // (e.g. access denied) with its own message. cred stays null.
+                                cancelOrTimeout = cts2.IsCancellationRequested;
+                                failure = (e.InnerException ?? e).Message;
                             }
 
                             threadDone = true;
@@ -548,7 +573,7 @@ namespace DaldaLio
                         }
                         else
                         {                        
-                            lastError.SetError("Authentication Error", -16009, "Credentials failed to save. Try authenticating again.");
+                            lastError.SetError("Authentication Error", -16009, failure ?? "Credentials failed to save. Try authenticating again.");
                         }
                     }
                 }
