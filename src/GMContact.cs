@@ -266,9 +266,9 @@ namespace DaldaLio
 
             try
             {
-                var response = service.ContactGroups.Get(group.ResourceName).Execute();
                 try
                 {
+                    var response = service.ContactGroups.Get(group.ResourceName).Execute();
                     nCount = response.MemberCount ?? 0;
                 }
                 catch (Google.GoogleApiException apiExp)
@@ -651,7 +651,7 @@ namespace DaldaLio
                 {
                     foreach (var addr in ims)
                     {
-                        if (addr.Type.ToLower() == type.ToLower())
+                        if ((addr.Type != null) && (addr.Type.ToLower() == type.ToLower()))
                         {
                             imClient = addr;
                             nIndex = ims.IndexOf(addr);
@@ -1210,7 +1210,7 @@ namespace DaldaLio
                                 // new one is added, so each type keeps one event.
                                 foreach (Event ev in cntct.Events)
                                 {
-                                    if (ev.Type.ToLower() == type.ToLower())
+                                    if ((ev.Type != null) && (ev.Type.ToLower() == type.ToLower()))
                                     {
                                         cntct.Events.Remove(ev);
                                         break;
@@ -1421,7 +1421,7 @@ namespace DaldaLio
                                 int nIndex = -1;
                                 foreach (var pn in cntct.PhoneNumbers)
                                 {
-                                    if (pn.Type.ToLower() == type.ToLower())
+                                    if ((pn.Type != null) && (pn.Type.ToLower() == type.ToLower()))
                                     {
                                         phone = pn;
                                         nIndex = cntct.PhoneNumbers.IndexOf(phone);
@@ -1488,7 +1488,7 @@ namespace DaldaLio
                                 int nIndex = -1;
                                 foreach (var rels in cntct.Relations)
                                 {
-                                    if (rels.Type.ToLower() == type.ToLower())
+                                    if ((rels.Type != null) && (rels.Type.ToLower() == type.ToLower()))
                                     {
                                         rel = rels;
                                         nIndex = cntct.Relations.IndexOf(rel);
@@ -1634,7 +1634,7 @@ namespace DaldaLio
                                 int nIndex = -1;
                                 foreach (var u in cntct.Urls)
                                 {
-                                    if (u.Type.ToLower() == type.ToLower())
+                                    if ((u.Type != null) && (u.Type.ToLower() == type.ToLower()))
                                     {
                                         url = u;
                                         nIndex = cntct.Urls.IndexOf(url);
@@ -1814,7 +1814,7 @@ namespace DaldaLio
                 // Here the last matching entry wins, unlike the setter, which edits the first.
                 foreach (var im in ims)
                 {
-                    if (im.Type.ToLower() == type.ToLower())
+                    if ((im.Type != null) && (im.Type.ToLower() == type.ToLower()))
                     {
                         imClient = im;
                     }
@@ -1935,7 +1935,9 @@ namespace DaldaLio
                     case "organizationenddate":
                         Date ed = org.EndDate;
                         // The stored date is turned back into a DateTime and written with the
-                        // current culture's ToString format.
+                        // current culture's ToString format; an unset date reads as "".
+                        if (ed == null)
+                            break;
                         DateTime dted = new DateTime((int)ed.Year, (int)ed.Month, (int)ed.Day);
                         result = dted.ToString();
                         break;
@@ -1950,6 +1952,8 @@ namespace DaldaLio
                         break;
                     case "organizationstartdate":
                         Date sd = org.StartDate;
+                        if (sd == null)
+                            break;
                         DateTime dtsd = new DateTime((int)sd.Year, (int)sd.Month, (int)sd.Day);
                         result = dtsd.ToString();
                         break;
@@ -2029,11 +2033,13 @@ namespace DaldaLio
                             result = cntct.Biographies[0].ContentType;
                         break;
                     case "birthday":
-                        if (cntct.Birthdays == null)
+                        if (cntct.Birthdays == null || cntct.Birthdays.Count == 0)
                             break;
                         Date dt = cntct.Birthdays[0].Date;
-                        DateTime d = new DateTime((int)dt.Year, (int)dt.Month, (int)dt.Day);
-                        result = d.ToString();
+                        // A birthday kept without a year reads as its month and day alone; the
+                        // leap year 2000 stands in so that 29 February is a valid date.
+                        DateTime d = new DateTime((dt.Year > 0) ? (int)dt.Year : 2000, (int)dt.Month, (int)dt.Day);
+                        result = (dt.Year > 0) ? d.ToString() : d.ToString("M");
                         break;
                     case "braggingrights":
                         if (cntct.BraggingRights == null)

@@ -1,5 +1,8 @@
 using System;
 using DaldaLio;
+using Google.Apis.PeopleService.v1;
+using Google.Apis.PeopleService.v1.Data;
+using Google.Apis.Services;
 using Xunit;
 
 namespace DaldaLio.Tests
@@ -170,6 +173,26 @@ namespace DaldaLio.Tests
             Assert.Equal(0, h.GetRecordCount());
             Assert.Equal("END", h.GetFirstRecord());
             Assert.Equal("END", h.GetAllRecords("contact"));
+        }
+
+        [Fact]
+        public void ContactMadeElsewhereReadsAndTakesAPhone()
+        {
+            DaldaLioHandler h = standIns.SignedIn();
+            // Made as the Contacts app makes it: a birthday without a year, a phone without a type.
+            PeopleServiceService people = new PeopleServiceService(new BaseClientService.Initializer());
+            string id = people.People.CreateContact(new Person
+            {
+                Names = new List<Name> { new Name { GivenName = "Ida" } },
+                Birthdays = new List<Birthday> { new Birthday { Date = new Date { Month = 2, Day = 29 } } },
+                PhoneNumbers = new List<PhoneNumber> { new PhoneNumber { Value = "555-0102" } },
+            }).Execute().ResourceName;
+
+            Assert.True(h.OpenRecord(id, "contact"), h.GetLastError());
+            Assert.Equal(new DateTime(2000, 2, 29).ToString("M"), h.GetFieldValue("birthday", ""));
+            Assert.True(h.SetFieldValue("phonenumber", "555-0103", "mobile"), h.GetLastError());
+            Assert.Equal(id, h.SaveRecord(""));
+            Assert.Equal("555-0103", h.GetFieldValue("phonenumber", "mobile"));
         }
 
         [Fact]
