@@ -32,9 +32,10 @@ namespace DaldaLio
         private string m_strSyncToken;
         public bool m_bLogging;
         /// <summary>
-        /// Set by the "showdeleted" filter part in GetRecordList and by the "showdeleted" field in
-        /// SetFieldData. OpenFolder clears it, and so does any failure in GetCount. It carries over
-        /// into later GetRecordList and GetCount calls until one of these resets it.
+        /// Set by the "showdeleted" filter part in GetRecordList and GetCount and by the
+        /// "showdeleted" field in SetFieldData. OpenFolder clears it, and so does any failure in
+        /// GetCount. It carries over into later GetRecordList and GetCount calls until one of these
+        /// resets it.
         /// </summary>
         private bool m_bShowDeleted;
 
@@ -229,16 +230,19 @@ namespace DaldaLio
                     lastError.SetError("Getting record list attempt failed; no data returned.", (int)System.Net.HttpStatusCode.NotFound, "GetRecordList");
                     return null;
                 }
-                erList = events.Items;
+                erList = events.Items ?? new List<Event>();
                 // The first page's Items list becomes the result, and later pages are appended to
-                // it. If the first page has no items (null), the first append throws.
+                // it; a page with no items (null) adds nothing.
                 while (events.NextPageToken != null)
                 {
                     req.PageToken = events.NextPageToken;
                     events = req.Execute();
-                    foreach (var e in events.Items)
+                    if (events.Items != null)
                     {
-                        erList.Add(e);
+                        foreach (var e in events.Items)
+                        {
+                            erList.Add(e);
+                        }
                     }
                 }
             }
@@ -262,6 +266,23 @@ namespace DaldaLio
                 // Asks the server for only event ids and the page token. This makes each page
                 // smaller, since only the count is needed.
                 req.Fields = "items(id),nextPageToken"; //this makes it only return the ID
+                // The filter's "q" and "showdeleted" parts narrow the count as they narrow
+                // GetRecordList.
+                if (!String.IsNullOrEmpty(filter) && filter.StartsWith("filterstring|"))
+                {
+                    foreach (string stmtPart in filter.Substring("filterstring|".Length).Split(new char[] { '\n' }))
+                    {
+                        string[] subparts = stmtPart.Split(new char[] { '=' });
+                        if (subparts[0] == "q")
+                        {
+                            req.Q = (req.Q == null) ? subparts[1] : req.Q + " " + subparts[1];
+                        }
+                        else if (subparts[0] == "showdeleted")
+                        {
+                            m_bShowDeleted = (subparts[1] == "true" || subparts[1] == "1" || subparts[1].ToLower() == "y" || subparts[1].ToLower() == "yes");
+                        }
+                    }
+                }
                 if (m_bShowDeleted)
                 {
                     req.ShowDeleted = true;
@@ -569,9 +590,9 @@ namespace DaldaLio
         /// </summary>
         public Google.Apis.Calendar.v3.Data.Calendar OpenFolder(string folderID)
         {
-            // On 404, records gmNotFound and returns null. Any other API error is swallowed
-            // without setting lastError and also returns null; a non-API exception is rethrown. On
-            // success the calendar becomes the current folder and the show-deleted flag is reset.
+            // On 404, records gmNotFound and returns null. Any other API error is recorded as
+            // gmGenericError and also returns null; a non-API exception is rethrown. On success
+            // the calendar becomes the current folder and the show-deleted flag is reset.
             Google.Apis.Calendar.v3.Data.Calendar calendar = null;
             try
             {
@@ -585,6 +606,10 @@ namespace DaldaLio
                 {
                     lastError.SetError("Folder not found", (int)GMConstants.gmNotFound, goex.Message);
                     calendar = null;
+                }
+                else
+                {
+                    lastError.SetError("Exception opening the folder", (int)GMConstants.gmGenericError, goex.Message);
                 }
             }
             catch (Exception ex)
@@ -952,13 +977,12 @@ namespace DaldaLio
                                             {
                                                 attendee.Organizer = true;
                                                 Event.OrganizerData organizer = new Event.OrganizerData();
-                                                // The organizer is set from the whole value string,
-                                                // not from one address. With "a@x;b@y" and type
-                                                // "organizer", both attendees are flagged as
-                                                // organizer, and the organizer's name and email
-                                                // become the full "a@x;b@y".
-                                                organizer.DisplayName = value;
-                                                organizer.Email = value;
+                                                // The organizer is set from this one address. With
+                                                // "a@x;b@y" and type "organizer", both attendees
+                                                // are flagged as organizer, and the last address,
+                                                // "b@y", becomes the event's organizer.
+                                                organizer.DisplayName = att;
+                                                organizer.Email = att;
                                                 theEvent.Organizer = organizer;
                                                 break;
                                             }
@@ -1052,9 +1076,9 @@ namespace DaldaLio
                             if (value != "")
                             {
                                 // The value holds ";"-separated key=value pairs, for example
-                                // "a=1;b=2". Dictionary.Add throws if a key already exists on the
-                                // event, and a pair without "=" throws as well. Pairs added before
-                                // the failing one stay on the event.
+                                // "a=1;b=2". A key that already exists on the event takes the new
+                                // value. A pair without "=" throws; pairs set before the failing
+                                // one stay on the event.
                                 string[] stringParts = value.Split(new char[] { ';' });
                                 if (stringParts != null)
                                 {
@@ -1070,7 +1094,7 @@ namespace DaldaLio
                                     {
                                         string oneString = stringParts[iCount];
                                         string[] keyVal = oneString.Split(new char[] { '=' });
-                                        theEvent.ExtendedProperties.Private__.Add(keyVal[0], keyVal[1]);
+                                        theEvent.ExtendedProperties.Private__[keyVal[0]] = keyVal[1];
                                     }
                                 }
                             }
@@ -1095,7 +1119,7 @@ namespace DaldaLio
                                     {
                                         string oneString = stringParts[iCount];
                                         string[] keyVal = oneString.Split(new char[] { '=' });
-                                        theEvent.ExtendedProperties.Shared.Add(keyVal[0], keyVal[1]);
+                                        theEvent.ExtendedProperties.Shared[keyVal[0]] = keyVal[1];
                                     }
                                 }
                             }

@@ -96,6 +96,26 @@ namespace DaldaLio.Tests
         }
 
         [Fact]
+        public void ExtendedPropertiesOfAnOpenedEventTakeNewValues()
+        {
+            DaldaLioHandler h = standIns.SignedIn();
+            NewCalendar(h, "Props " + Guid.NewGuid());
+            string id = NewEvent(h, "Props", 1);
+            Assert.True(h.OpenRecord(id, "event"), h.GetLastError());
+            Assert.True(h.SetFieldValue("privateextendedproperties", "a=1;b=2", ""));
+            Assert.True(h.SetFieldValue("sharedextendedproperties", "s=1", ""));
+            Assert.Equal(id, h.SaveRecord("dontsend"));
+
+            Assert.True(h.OpenRecord(id, "event"), h.GetLastError());
+            Assert.True(h.SetFieldValue("privateextendedproperties", "a=3", ""), h.GetLastError());
+            Assert.True(h.SetFieldValue("sharedextendedproperties", "s=2", ""), h.GetLastError());
+            Assert.Equal(id, h.SaveRecord("dontsend"));
+            Assert.True(h.OpenRecord(id, "event"), h.GetLastError());
+            Assert.Equal("a=3\nb=2", h.GetFieldValue("privateextendedproperties", ""));
+            Assert.Equal("s=2", h.GetFieldValue("sharedextendedproperties", ""));
+        }
+
+        [Fact]
         public void CountAndPropertiesOnBothCalendars()
         {
             DaldaLioHandler h = standIns.SignedIn();
