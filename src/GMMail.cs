@@ -218,10 +218,10 @@ namespace DaldaLio
 
                     if (filterArgs[0] == "lastmod")
                     {
-                        long timestampTicks;
-                        long unixTimestampTicks;
+                        long epochTicks;
+                        long unixTimestampSeconds;
                         DateTime dateVal = new System.DateTime(1970, 1, 1);
-                        timestampTicks = dateVal.Ticks;
+                        epochTicks = dateVal.Ticks;
                         dateVal = Convert.ToDateTime(filterArgs[1]);
                         dateVal = dateVal.ToUniversalTime();
                         // The date is converted to UTC and then to whole seconds since 1970-01-01,
@@ -229,9 +229,9 @@ namespace DaldaLio
                         // example, 1970-01-02 00:00 UTC gives (864000000000 ticks) / 10000000 =
                         // 86400, so Q becomes "after:86400". The conversion uses the local time
                         // zone and the current culture when it parses the date text.
-                        unixTimestampTicks = (dateVal.Ticks - timestampTicks) / TimeSpan.TicksPerSecond;
+                        unixTimestampSeconds = (dateVal.Ticks - epochTicks) / TimeSpan.TicksPerSecond;
 
-                        request.Q = "after:" + unixTimestampTicks.ToString();
+                        request.Q = "after:" + unixTimestampSeconds.ToString();
                     }
                     else if (filterArgs[0] == "filterstring")
                     {
@@ -303,18 +303,18 @@ namespace DaldaLio
 
                         if (filterArgs[0] == "lastmod")
                         {
-                            long timestampTicks;
-                            long unixTimestampTicks;
+                            long epochTicks;
+                            long unixTimestampSeconds;
                             DateTime dateVal = new System.DateTime(1970, 1, 1);
-                            timestampTicks = dateVal.Ticks;
+                            epochTicks = dateVal.Ticks;
                             dateVal = Convert.ToDateTime(filterArgs[1]);
                             dateVal = dateVal.ToUniversalTime();                            
                             // This is the same seconds-since-1970 conversion as in GetRecordList.
                             // For example, a UTC time of 1970-01-01 01:00 gives 36000000000 /
                             // 10000000 = 3600, so Q is "after:3600".
-                            unixTimestampTicks = (dateVal.Ticks - timestampTicks) / TimeSpan.TicksPerSecond;
+                            unixTimestampSeconds = (dateVal.Ticks - epochTicks) / TimeSpan.TicksPerSecond;
 
-                            request.Q = "after:" + unixTimestampTicks.ToString();                            
+                            request.Q = "after:" + unixTimestampSeconds.ToString();                            
                         }
                         else if (filterArgs[0] == "filterstring")
                         {
@@ -512,9 +512,7 @@ namespace DaldaLio
 
             try
             {
-                Google.Apis.Gmail.v1.Data.Label trashFolder = null;
-
-                trashFolder = this.service.Users.Labels.Get(this.UserID, "TRASH").Execute();
+                Google.Apis.Gmail.v1.Data.Label trashFolder = this.service.Users.Labels.Get(this.UserID, "TRASH").Execute();
 
                 if (trashFolder != null)
                 {
@@ -608,11 +606,11 @@ namespace DaldaLio
                 // and the created label becomes the current folder.
                 this.m_currentFolderParent = folder;
 
-                Google.Apis.Gmail.v1.Data.Label parentLabel = new Google.Apis.Gmail.v1.Data.Label();
+                Google.Apis.Gmail.v1.Data.Label newLabel = new Google.Apis.Gmail.v1.Data.Label();
 
-                parentLabel.Name = folderName;
+                newLabel.Name = folderName;
 
-                UsersResource.LabelsResource.CreateRequest request = this.service.Users.Labels.Create(parentLabel, this.UserID);
+                UsersResource.LabelsResource.CreateRequest request = this.service.Users.Labels.Create(newLabel, this.UserID);
 
                 this.m_currentFolder = request.Execute();
 
@@ -1813,7 +1811,7 @@ namespace DaldaLio
 
             try
             {
-                string tempv = "";
+                string snippet = "";
 
                 switch (field.ToLower())
                 {
@@ -1931,14 +1929,14 @@ namespace DaldaLio
                         break;
 
                     case "snippet":
-                        tempv = msg.Snippet;
+                        snippet = msg.Snippet;
 
-                        if (!string.IsNullOrEmpty(tempv))
+                        if (!string.IsNullOrEmpty(snippet))
                         { 
                             // Gmail returns snippets with HTML entities. "&amp;" is replaced after
                             // the others, so text such as "&amp;lt;" becomes "&lt;" rather than
                             // "<".
-                            retVal = tempv.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"").Replace("&amp;", "&").Replace("&#39;", "'");
+                            retVal = snippet.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"").Replace("&amp;", "&").Replace("&#39;", "'");
                         }
                         else
                         {
@@ -2005,10 +2003,10 @@ namespace DaldaLio
                             // list. Repeated calls append to the list rather than replacing it. A
                             // malformed address throws FormatException, which is recorded by the
                             // catch.
-                            string[] tos = value.Split(';');
-                            for (int k = 0; k < tos.Length; k++)
+                            string[] bccs = value.Split(';');
+                            for (int k = 0; k < bccs.Length; k++)
                             {
-                                msg.Bcc.Add(tos[k]);
+                                msg.Bcc.Add(bccs[k]);
                             }
                         }
                         break;
