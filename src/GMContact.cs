@@ -219,7 +219,7 @@ namespace DaldaLio
                 records = new List<Person>();
                 IList<string> people = response.MemberResourceNames;
                 actualCount = people.Count;
-                List<string> batches = new List<string>(50);
+                List<string> batch = new List<string>(50);
                 int m = 0;
                 // Each pass takes the next 50 ids starting at offset m, then lowers the remaining
                 // count by 50. Example: with 120 members the passes take ids 0-49, 50-99 and
@@ -231,11 +231,11 @@ namespace DaldaLio
                         // On the last pass actualCount is below 50, so i < actualCount stops the
                         // batch at the remaining ids.
                         if ((i < actualCount) && (people[i + m] != null))
-                            batches.Add(people[i + m]);
+                            batch.Add(people[i + m]);
                     }
-                    Repeatable<string> req = new Repeatable<string>(batches);
+                    Repeatable<string> resourceNames = new Repeatable<string>(batch);
                     var request = service.People.GetBatchGet();
-                    request.ResourceNames = req;
+                    request.ResourceNames = resourceNames;
                     request.PersonFields = PersonFieldsMask;
                     var resp = request.Execute();
                     foreach (var pResp in resp.Responses)
@@ -244,7 +244,7 @@ namespace DaldaLio
                     }
                     // The batch list is reused, so it must be emptied before the next 50 ids are
                     // added.
-                    batches.Clear();
+                    batch.Clear();
                     m += 50;
                     actualCount -= 50;
                 } while (actualCount > 0);
@@ -589,15 +589,15 @@ namespace DaldaLio
                     // existing membership would ever match and every save would re-add the
                     // contact. Example: "contactGroups/abc123" becomes "abc123".
                     grpName = grpName.Replace("contactGroups/", "");
-                    bool bAdded = false;
+                    bool bAlreadyMember = false;
                     foreach (var membership in m_currentPerson.Memberships)
                     {
                         if ((membership.ContactGroupMembership != null) && (membership.ContactGroupMembership.ContactGroupId == grpName))
-                            bAdded = true;
+                            bAlreadyMember = true;
                     }
                     // The membership call is made only when the saved contact is not already in
                     // the group, so saving again does not repeat the Modify request.
-                    if (!bAdded)
+                    if (!bAlreadyMember)
                     {
                         ModifyContactGroupMembersRequest body = new ModifyContactGroupMembersRequest();
                         body.ResourceNamesToAdd = new List<string>() { m_currentPerson.ResourceName };
@@ -612,8 +612,7 @@ namespace DaldaLio
                             System.Threading.Thread.Sleep(1000);    // so the add gets soaked in
                             var preq = service.People.Get(m_currentPerson.ResourceName);
                             preq.PersonFields = PersonFieldsMask;
-                            var rc = preq.Execute();
-                            m_currentPerson = rc;
+                            m_currentPerson = preq.Execute();
                         }
                     }
                 }
@@ -649,12 +648,12 @@ namespace DaldaLio
                 }
                 else
                 {
-                    foreach (var addr in ims)
+                    foreach (var im in ims)
                     {
-                        if ((addr.Type != null) && (addr.Type.ToLower() == type.ToLower()))
+                        if ((im.Type != null) && (im.Type.ToLower() == type.ToLower()))
                         {
-                            imClient = addr;
-                            nIndex = ims.IndexOf(addr);
+                            imClient = im;
+                            nIndex = ims.IndexOf(im);
                             break;
                         }
                     }
@@ -1080,7 +1079,7 @@ namespace DaldaLio
                     case "birthday":
                         if (value == "")
                             break;
-                        Date wday = null;
+                        Date birthDate = null;
                         // Convert.ToDateTime uses the current culture, so "03/04/2020" gives
                         // different dates on different machines. Text keeps the caller's original
                         // string.
@@ -1089,31 +1088,31 @@ namespace DaldaLio
                         {
                             if (cntct.Birthdays.Count == 0)
                             {
-                                wday = new Date();
-                                wday.Day = dt.Day;
-                                wday.Month = dt.Month;
-                                wday.Year = dt.Year;
-                                cntct.Birthdays.Add(new Birthday() { Text = value, Date = wday });
+                                birthDate = new Date();
+                                birthDate.Day = dt.Day;
+                                birthDate.Month = dt.Month;
+                                birthDate.Year = dt.Year;
+                                cntct.Birthdays.Add(new Birthday() { Text = value, Date = birthDate });
                             }
                             else
                             {
-                                wday = new Date();
-                                wday.Day = dt.Day;
-                                wday.Month = dt.Month;
-                                wday.Year = dt.Year;
+                                birthDate = new Date();
+                                birthDate.Day = dt.Day;
+                                birthDate.Month = dt.Month;
+                                birthDate.Year = dt.Year;
                                 cntct.Birthdays[0].Text = value;
-                                cntct.Birthdays[0].Date = wday;
+                                cntct.Birthdays[0].Date = birthDate;
                             }
 
                         }
                         else
                         {
                             cntct.Birthdays = new List<Birthday>();
-                            wday = new Date();
-                            wday.Day = dt.Day;
-                            wday.Month = dt.Month;
-                            wday.Year = dt.Year;
-                            cntct.Birthdays.Add(new Birthday() { Date = wday, Text = value });
+                            birthDate = new Date();
+                            birthDate.Day = dt.Day;
+                            birthDate.Month = dt.Month;
+                            birthDate.Year = dt.Year;
+                            cntct.Birthdays.Add(new Birthday() { Date = birthDate, Text = value });
                         }
                         break;
                     case "braggingrights":
@@ -1194,8 +1193,7 @@ namespace DaldaLio
                         {
                             if (value == "")
                                 break;
-                            Date dtEvent = null;
-                            dtEvent = new Date();
+                            Date dtEvent = new Date();
                             DateTime d = Convert.ToDateTime(value);
                             dtEvent.Year = d.Year;
                             dtEvent.Month = d.Month;
