@@ -1092,8 +1092,7 @@ namespace DaldaLio
                                     }
                                     for (int iCount = 0; iCount < stringParts.Length; iCount++)
                                     {
-                                        string oneString = stringParts[iCount];
-                                        string[] keyVal = oneString.Split(new char[] { '=' });
+                                        string[] keyVal = stringParts[iCount].Split(new char[] { '=' });
                                         theEvent.ExtendedProperties.Private__[keyVal[0]] = keyVal[1];
                                     }
                                 }
@@ -1117,8 +1116,7 @@ namespace DaldaLio
                                     }
                                     for (int iCount = 0; iCount < stringParts.Length; iCount++)
                                     {
-                                        string oneString = stringParts[iCount];
-                                        string[] keyVal = oneString.Split(new char[] { '=' });
+                                        string[] keyVal = stringParts[iCount].Split(new char[] { '=' });
                                         theEvent.ExtendedProperties.Shared[keyVal[0]] = keyVal[1];
                                     }
                                 }
