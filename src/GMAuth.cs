@@ -444,13 +444,12 @@ namespace DaldaLio
                 initializer.DataStore = new FileDataStore(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\PCINC\GMANIPULATOR\DaldaLio\.credentials", "quickstart.json"), true);
 
                 GoogleAuthorizationCodeFlow flow = new GoogleAuthorizationCodeFlow(initializer);
-                String tokenAccessScope = scopes;
                 TokenResponse initialToken = new TokenResponse
                 {
                     AccessToken = strAccessToken,
                     ExpiresInSeconds = Convert.ToInt64(strExpiresIn),
                     RefreshToken = strRefreshToken,
-                    Scope = tokenAccessScope,
+                    Scope = scopes,
                     TokenType = strTokenType,
                     Issued = DateTime.Parse(strIssued),
                     IssuedUtc = DateTime.Parse(strIssuedUTC).ToUniversalTime()
@@ -515,9 +514,9 @@ namespace DaldaLio
                     // long the browser consent can take.
                     Thread authThread = new Thread(() =>
                     {
-                        using (CancellationTokenSource cts2 = new CancellationTokenSource())
+                        using (CancellationTokenSource cts = new CancellationTokenSource())
                         {
-                            cts2.CancelAfter(TimeSpan.FromMinutes(1));
+                            cts.CancelAfter(TimeSpan.FromMinutes(1));
 
                             try
                             {
@@ -528,7 +527,7 @@ namespace DaldaLio
                                             FlowInitializer(GoogleClientSecrets.Load(stream).Secrets),
                                             Scopes,
                                             "user",
-                                            cts2.Token,
+                                            cts.Token,
                                             new FileDataStore(credPath, true)).Result;
 
                                 var token = cred.Token;
@@ -537,7 +536,7 @@ namespace DaldaLio
                             {
                                 // A cancellation is reported as a timeout, any other failure
                                 // (e.g. access denied) with its own message. cred stays null.
-                                cancelOrTimeout = cts2.IsCancellationRequested;
+                                cancelOrTimeout = cts.IsCancellationRequested;
                                 failure = (e.InnerException ?? e).Message;
                             }
 
@@ -686,10 +685,10 @@ namespace DaldaLio
             //---EXTRACT THE CLIENT SECRET FOR THE NON-CLIENTLESS VERSION---
             ExtractClientSecret();
 
-            string CredPath2 = System.IO.Path.Combine(
+            string SecretPath = System.IO.Path.Combine(
                               Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\PCINC\GMANIPULATOR\DaldaLio", "auth.json");
 
-            using (var stream = new FileStream(CredPath2, FileMode.Open, FileAccess.Read))
+            using (var stream = new FileStream(SecretPath, FileMode.Open, FileAccess.Read))
             {
                 // With a token already present in the store under "user", the broker returns a
                 // credential from it, and the browser opens only if that token cannot be used.
@@ -803,13 +802,13 @@ namespace DaldaLio
                     }
                     else
                     {
-                        lastError.SetError("Error disconnecting the session", -400,  revokeTask.Status.ToString());
+                        lastError.SetError("Error disconnecting the session", GMError.GF_Error_400Misc,  revokeTask.Status.ToString());
                         return false;
                     }
                 }
                 catch(Exception e)
                 {
-                    lastError.SetError("Error disconnecting the session", -400, e.InnerException.Message);
+                    lastError.SetError("Error disconnecting the session", GMError.GF_Error_400Misc, e.InnerException.Message);
                     return false;
                 }
             }
