@@ -147,15 +147,15 @@ namespace DaldaLio
             {
                 TasklistsResource.ListRequest req = service.Tasklists.List();
 
-                TaskLists groups = req.Execute();
+                TaskLists folders = req.Execute();
 
-                folderList = groups.Items;
+                folderList = folders.Items;
 
-                while (groups.NextPageToken != null)
+                while (folders.NextPageToken != null)
                 {
-                    req.PageToken = groups.NextPageToken;
-                    groups = req.Execute();
-                    foreach (TaskList aFolder in groups.Items)
+                    req.PageToken = folders.NextPageToken;
+                    folders = req.Execute();
+                    foreach (TaskList aFolder in folders.Items)
                     {
                         folderList.Add(aFolder);
                     }
@@ -178,15 +178,15 @@ namespace DaldaLio
             return folderList;
         }
 
-        public IList<Task> GetRecordList(TaskList group, string filter="")
+        public IList<Task> GetRecordList(TaskList folder, string filter="")
         {
             IList<Task> recordList = null;
 
             try
             {
                 TasksResource.ListRequest   req;
-                if (group != null)
-                    req = service.Tasks.List(group.Id);
+                if (folder != null)
+                    req = service.Tasks.List(folder.Id);
                 else
                     req = service.Tasks.List("@default");
 
@@ -258,14 +258,14 @@ namespace DaldaLio
             return recordList;
         }
 
-        public int GetCount(TaskList group, string filter)
+        public int GetCount(TaskList folder, string filter)
         {
             int cRecords = -1;
 
             try
             {
                 TasksResource.ListRequest req;
-                req = service.Tasks.List(group.Id);
+                req = service.Tasks.List(folder.Id);
                 // nextPageToken has to stay in this field mask; without it the token always reads
                 // back null and the paging loop below stops after the first page, undercounting.
                 req.Fields = "items(id),nextPageToken";
@@ -430,7 +430,7 @@ namespace DaldaLio
 
         public bool ClearDeletedRecords()
         {
-            bool    bFound = false;
+            bool    bRetVal = false;
 
             try
             {
@@ -443,14 +443,14 @@ namespace DaldaLio
                     lastError.SetError("Could not locate the TRASH label for clearing.", (int)GMErrCodes.ERR_GOOGLE_API, "");
                 }
                 else
-                    lastError.SetError("Unknown error from Google API:", -400, e.Message);
+                    lastError.SetError("Unknown error from Google API:", GMError.GF_Error_400Misc, e.Message);
             }
             catch (Exception)
             {
                 throw;
             }
 
-            return bFound;
+            return bRetVal;
         }
 
         /// <summary>
@@ -469,15 +469,13 @@ namespace DaldaLio
                 TaskList newFolder = new TaskList();
                 newFolder.Title = folderName;
 
-                TaskList createFolder = service.Tasklists.Insert(newFolder).Execute();
-
-                m_currentFolder = createFolder;
+                m_currentFolder = service.Tasklists.Insert(newFolder).Execute();
 
                 retVal = true;
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception creating a new folder", -400, e.Message);
+                lastError.SetError("Exception creating a new folder", GMError.GF_Error_400Misc, e.Message);
             }
             return retVal;
         }
@@ -486,7 +484,7 @@ namespace DaldaLio
         {
             if (m_currentFolder == null)
             {
-                lastError.SetError("No current task list folder in memory.", -400, "");
+                lastError.SetError("No current task list folder in memory.", GMError.GF_Error_400Misc, "");
                 return null;
             }
 
@@ -506,14 +504,14 @@ namespace DaldaLio
             {
                 if (m_currentFolder == null)
                 {
-                    lastError.SetError("No current contact group opened", -400, "");
+                    lastError.SetError("No current contact group opened", GMError.GF_Error_400Misc, "");
                     return null;
                 }
 
                 retVal = service.Tasks.Get(m_currentFolder.Id, taskID).Execute();
                 if (retVal == null)
                 {
-                    lastError.SetError("No event found with that record ID", -400, "");
+                    lastError.SetError("No event found with that record ID", GMError.GF_Error_400Misc, "");
                 }
                 else
                     m_currentTask = retVal;
@@ -529,7 +527,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception opening the record", -400, e.Message);
+                lastError.SetError("Exception opening the record", GMError.GF_Error_400Misc, e.Message);
             }
             return retVal;
         }
@@ -557,7 +555,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception creating a new record", -400, e.Message);
+                lastError.SetError("Exception creating a new record", GMError.GF_Error_400Misc, e.Message);
                 return null;
             }
             return retVal;
@@ -604,7 +602,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception while testing for record existence", -400, e.Message);
+                lastError.SetError("Exception while testing for record existence", GMError.GF_Error_400Misc, e.Message);
                 return false;
             }
 
@@ -637,7 +635,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception deleting a record", -400, e.Message);
+                lastError.SetError("Exception deleting a record", GMError.GF_Error_400Misc, e.Message);
             }
 
             return bRetVal;
@@ -679,7 +677,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception saving the record", -400, e.Message);
+                lastError.SetError("Exception saving the record", GMError.GF_Error_400Misc, e.Message);
             }
 
             return strRetVal;
@@ -799,7 +797,7 @@ namespace DaldaLio
             }
             catch (Exception e) 
             {
-                lastError.SetError("Exception setting field data", -400, e.Message);
+                lastError.SetError("Exception setting field data", GMError.GF_Error_400Misc, e.Message);
                 bRetVal = false;
             }
             return bRetVal;
@@ -933,7 +931,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception setting field data", -400, e.Message);
+                lastError.SetError("Exception setting field data", GMError.GF_Error_400Misc, e.Message);
                 strRetVal = "!!ERROR!!";
             }
 
