@@ -147,12 +147,12 @@ namespace DaldaLio
 
                 // Sets error -16006 and leaves bSuccess false, so this method always returns
                 // false.
-                lastError.SetError("Clearing deleted records is not supported for Calendar folders.", -16006, "");
+                lastError.SetError("Clearing deleted records is not supported for Calendar folders.", (int)GMConstants.gmNotImplemented, "");
 
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception clearing deleted records.",  -400, ex.Message);
+                lastError.SetError("Exception clearing deleted records.", (int)GMConstants.gmGenericError, ex.Message);
             }
 
             return bSuccess;
@@ -173,7 +173,7 @@ namespace DaldaLio
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception creating a new folder",  -400, ex.Message);
+                lastError.SetError("Exception creating a new folder", (int)GMConstants.gmGenericError, ex.Message);
             }
 
             return bSuccess;
@@ -186,7 +186,7 @@ namespace DaldaLio
         {
             if (m_currentFolder == null)
             {
-                lastError.SetError("No current calendar in memory.",   -400, "");
+                lastError.SetError("No current calendar in memory.", (int)GMConstants.gmGenericError, "");
                 return null;
             }
 
@@ -194,11 +194,11 @@ namespace DaldaLio
         }
 
         // Record Actions
-        public File OpenRecord(string eventID)
+        public File OpenRecord(string recordID)
         {
             try
             {
-                FilesResource.GetRequest req = service.Files.Get(eventID);
+                FilesResource.GetRequest req = service.Files.Get(recordID);
                 req.Fields = "*";
                 m_currentFile = req.Execute();
                 return m_currentFile;
@@ -218,7 +218,7 @@ namespace DaldaLio
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception creating a new record",  -400, ex.Message);
+                lastError.SetError("Exception creating a new record", (int)GMConstants.gmGenericError, ex.Message);
                 return null;
             }
 
