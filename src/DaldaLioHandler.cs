@@ -219,7 +219,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception: " + e.Message, -400, "Authorize");
+                lastError.SetError("Exception: " + e.Message, GMError.GF_Error_400Misc, "Authorize");
                 return false;
             }
 
@@ -244,7 +244,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception: " + e.Message, -400, "BeginSession");
+                lastError.SetError("Exception: " + e.Message, GMError.GF_Error_400Misc, "BeginSession");
                 return "!!ERROR!!";
             }
 
@@ -281,7 +281,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception: " + e.Message, -400, "Disconnect");
+                lastError.SetError("Exception: " + e.Message, GMError.GF_Error_400Misc, "Disconnect");
                 return false;
             }
 
@@ -313,7 +313,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception: " + e.Message, -400, "SaveSession");
+                lastError.SetError("Exception: " + e.Message, GMError.GF_Error_400Misc, "SaveSession");
                 return "!!ERROR!!";
             }
 
@@ -356,7 +356,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception: " + e.Message, -400, "LoadSession");
+                lastError.SetError("Exception: " + e.Message, GMError.GF_Error_400Misc, "LoadSession");
                 return false;
             }
 
@@ -411,7 +411,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception: " + e.Message, -400, "GetFirstAccount");
+                lastError.SetError("Exception: " + e.Message, GMError.GF_Error_400Misc, "GetFirstAccount");
                 retVal = "!!ERROR!!";
             }
 
@@ -451,7 +451,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception: " + e.Message, -400, "GetNextAccount");
+                lastError.SetError("Exception: " + e.Message, GMError.GF_Error_400Misc, "GetNextAccount");
                 retVal = "!!ERROR!!";
             }
 
@@ -497,7 +497,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception: " + e.Message, -400, "OpenAccount");
+                lastError.SetError("Exception: " + e.Message, GMError.GF_Error_400Misc, "OpenAccount");
                 retVal = false;
             }
 
@@ -615,7 +615,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception: " + e.Message, -400, "GetFirstFolder");
+                lastError.SetError("Exception: " + e.Message, GMError.GF_Error_400Misc, "GetFirstFolder");
                 retVal = "!!ERROR!!";
             }
 
@@ -759,7 +759,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception: " + e.Message, -400, "GetNextFolder");
+                lastError.SetError("Exception: " + e.Message, GMError.GF_Error_400Misc, "GetNextFolder");
                 retVal = "!!ERROR!!";
             }
 
@@ -867,7 +867,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception: " + e.Message, -400, "OpenFolder");
+                lastError.SetError("Exception: " + e.Message, GMError.GF_Error_400Misc, "OpenFolder");
                 retVal = false;
             }
 
@@ -964,9 +964,9 @@ namespace DaldaLio
                         break;
 
                     case "contact":
-                        var filtered = cntctHandler.GetRecordList((ContactGroup)m_objCurrentFolder);
+                        var contacts = cntctHandler.GetRecordList((ContactGroup)m_objCurrentFolder);
 
-                        retVal = (filtered == null) ? 0 : ApplyContactFilterCount(filtered);
+                        retVal = (contacts == null) ? 0 : ApplyContactFilterCount(contacts);
                         break;
 
                     case "task":
@@ -994,7 +994,7 @@ namespace DaldaLio
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception: " + ex.Message, -400, "GetRecordCount");
+                lastError.SetError("Exception: " + ex.Message, GMError.GF_Error_400Misc, "GetRecordCount");
                 retVal = -1;
             }
 
@@ -1086,7 +1086,7 @@ namespace DaldaLio
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception: " + ex.Message, -400, "GetFolderProperty");
+                lastError.SetError("Exception: " + ex.Message, GMError.GF_Error_400Misc, "GetFolderProperty");
                 retVal = "!!ERROR!!";
             }
 
@@ -1165,7 +1165,7 @@ namespace DaldaLio
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception: " + ex.Message, -400, "ClearDeletedRecords");
+                lastError.SetError("Exception: " + ex.Message, GMError.GF_Error_400Misc, "ClearDeletedRecords");
                 retVal = false;
             }
 
@@ -1281,7 +1281,7 @@ namespace DaldaLio
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception: " + ex.Message, -400, "NewFolder");
+                lastError.SetError("Exception: " + ex.Message, GMError.GF_Error_400Misc, "NewFolder");
                 retVal = false;
             }
 
@@ -1467,7 +1467,7 @@ namespace DaldaLio
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception: " + ex.Message, -400, "GetAllREcords");
+                lastError.SetError("Exception: " + ex.Message, GMError.GF_Error_400Misc, "GetAllREcords");
                 retVal = "!!ERROR!!";
             }
 
@@ -1649,7 +1649,7 @@ namespace DaldaLio
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception: " + ex.Message, -400, "GetFirstRecord");
+                lastError.SetError("Exception: " + ex.Message, GMError.GF_Error_400Misc, "GetFirstRecord");
                 retVal = "!!ERROR!!";
             }
 
@@ -2203,7 +2203,7 @@ namespace DaldaLio
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception: " + ex.Message, -400, "GetNextRecord");
+                lastError.SetError("Exception: " + ex.Message, GMError.GF_Error_400Misc, "GetNextRecord");
                 retVal = "!!ERROR!!";
             }
 
@@ -2306,7 +2306,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception: " + e.Message, -400, "OpenRecord");
+                lastError.SetError("Exception: " + e.Message, GMError.GF_Error_400Misc, "OpenRecord");
                 retVal = false;
             }
 
@@ -2441,7 +2441,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception: " + e.Message, -400, "NewRecord");
+                lastError.SetError("Exception: " + e.Message, GMError.GF_Error_400Misc, "NewRecord");
                 retVal = false;
             }
 
@@ -2538,7 +2538,7 @@ namespace DaldaLio
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception: " + ex.Message, -400, "DeleteRecord");
+                lastError.SetError("Exception: " + ex.Message, GMError.GF_Error_400Misc, "DeleteRecord");
                 retVal = false;
             }
 
@@ -2661,7 +2661,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception: " + e.Message, -400, "SaveRecord");
+                lastError.SetError("Exception: " + e.Message, GMError.GF_Error_400Misc, "SaveRecord");
                 retVal = "!!ERROR!!";
             }
 
@@ -2773,7 +2773,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception: " + e.Message, -400, "SetFieldValue");
+                lastError.SetError("Exception: " + e.Message, GMError.GF_Error_400Misc, "SetFieldValue");
                 retVal = false;
             }
 
@@ -2866,7 +2866,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception: " + e.Message, -400, "GetFieldValue");
+                lastError.SetError("Exception: " + e.Message, GMError.GF_Error_400Misc, "GetFieldValue");
                 retVal = "!!ERROR!!";
             }
 
@@ -2887,8 +2887,8 @@ namespace DaldaLio
                 // Ticks count 100-nanosecond units, so the difference from 1970-01-01 is divided
                 // by 10,000,000 to give whole seconds. For example, 1970-01-02 00:00 UTC is
                 // 864,000,000,000 ticks after the epoch, which gives 86400.
-                long unixTime = (long)dt.ToUniversalTime().Ticks - new DateTime(1970, 1, 1).Ticks;
-                unixTime /= 10000000;
+                long unixTime = dt.ToUniversalTime().Ticks - new DateTime(1970, 1, 1).Ticks;
+                unixTime /= TimeSpan.TicksPerSecond;
 
                 retVal = unixTime.ToString();
             }
@@ -3095,7 +3095,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception: " + e.Message, -400, "FilterByField");
+                lastError.SetError("Exception: " + e.Message, GMError.GF_Error_400Misc, "FilterByField");
                 retVal = false;
             }
 
@@ -3160,7 +3160,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception: " + e.Message, -400, "FilterByLastModified");
+                lastError.SetError("Exception: " + e.Message, GMError.GF_Error_400Misc, "FilterByLastModified");
                 retVal = false;
             }
 
@@ -3422,7 +3422,7 @@ namespace DaldaLio
             catch (System.Exception e)
             {
                 // The exception text goes into the extended field, and the message text is fixed.
-                lastError.SetError("Exception getting the attachment count", -400, e.Message);
+                lastError.SetError("Exception getting the attachment count", GMError.GF_Error_400Misc, e.Message);
                 retVal = false;
             }
 
@@ -3464,7 +3464,7 @@ namespace DaldaLio
             }
             catch (System.Exception e)
             {
-                lastError.SetError("Exception getting the attachment count", -400, e.Message);
+                lastError.SetError("Exception getting the attachment count", GMError.GF_Error_400Misc, e.Message);
                 retVal = false;
             }
 
@@ -3493,7 +3493,7 @@ namespace DaldaLio
             }
             catch (System.Exception e)
             {
-                lastError.SetError("Exception getting the attachment count", -400, e.Message);
+                lastError.SetError("Exception getting the attachment count", GMError.GF_Error_400Misc, e.Message);
                 retVal = -1;
             }
 
@@ -3520,7 +3520,7 @@ namespace DaldaLio
             }
             catch (System.Exception e)
             {
-                lastError.SetError("Exception getting the attachment name", -400, e.Message);
+                lastError.SetError("Exception getting the attachment name", GMError.GF_Error_400Misc, e.Message);
                 retVal = "!!ERROR!!";
             }
 
@@ -3549,7 +3549,7 @@ namespace DaldaLio
             }
             catch (System.Exception e)
             {
-                lastError.SetError("Exception getting the attachment content ID", -400, e.Message);
+                lastError.SetError("Exception getting the attachment content ID", GMError.GF_Error_400Misc, e.Message);
                 retVal = "!!ERROR!!";
             }
 
@@ -3578,7 +3578,7 @@ namespace DaldaLio
             }
             catch (System.Exception e)
             {
-                lastError.SetError("Exception saving the attachment to container data", -400, e.Message);
+                lastError.SetError("Exception saving the attachment to container data", GMError.GF_Error_400Misc, e.Message);
                 retVal = null;
             }
 
@@ -3613,7 +3613,7 @@ namespace DaldaLio
             }
             catch (System.Exception e)
             {
-                lastError.SetError("Exception saving the attachment to container data", -400, e.Message);
+                lastError.SetError("Exception saving the attachment to container data", GMError.GF_Error_400Misc, e.Message);
                 retVal = false;
             }
 
@@ -3663,9 +3663,9 @@ namespace DaldaLio
 
                 if ((bcc != null) && (bcc != ""))
                 {
-                    string[] ccsplit = bcc.Split(new char[] { ';' });
+                    string[] bccsplit = bcc.Split(new char[] { ';' });
 
-                    foreach (string s in ccsplit)
+                    foreach (string s in bccsplit)
                         msg.Bcc.Add(s);
                 }
 
@@ -3721,7 +3721,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception: " + e.Message, -400, "SendMail");
+                lastError.SetError("Exception: " + e.Message, GMError.GF_Error_400Misc, "SendMail");
                 retVal = false;
             }
 
@@ -3804,7 +3804,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception: " + e.Message, -400, "CreateEvent");
+                lastError.SetError("Exception: " + e.Message, GMError.GF_Error_400Misc, "CreateEvent");
                 retVal = "!!ERROR!!";
             }
 
@@ -3919,7 +3919,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception: " + e.Message, -400, "CreateContact");
+                lastError.SetError("Exception: " + e.Message, GMError.GF_Error_400Misc, "CreateContact");
                 retVal = "!!ERROR!!";
             }
 
@@ -3978,7 +3978,7 @@ namespace DaldaLio
             }
             catch (Exception e)
             {
-                lastError.SetError("Exception: " + e.Message, -400, "CreateTask");
+                lastError.SetError("Exception: " + e.Message, GMError.GF_Error_400Misc, "CreateTask");
                 retVal = "!!ERROR!!";
             }
 
